@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text;
 using HarmonyLib;
 using UnityEngine;
-using static Tidekeeper.Gear;
 using Random = UnityEngine.Random;
 
 namespace Tidekeeper {

@@ -470,7 +470,7 @@ namespace Tidekeeper
             return Localization.instance != null ? Localization.instance.Localize(s) : s;
         }
 
-        internal static void DrawSprite(Rect r, Sprite sp, bool shadow)
+        internal static void DrawSprite(Rect r, Sprite sp, bool shadow = false)
         {
             // Sprites can live in an atlas, so textureRect is turned into normalised UVs. A 32x32
             // sprite at (64, 0) in a 256x256 texture gives (0.25, 0, 0.125, 0.125).

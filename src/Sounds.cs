@@ -85,7 +85,7 @@ internal static class Sounds
     }
 
     // The fish's own jump splash, or a stock swim splash where it has none.
-    internal static void Thrash(Fish fish, float strength)
+    internal static void Thrash(Fish fish, float strength = 1f)
     {
         // Strength acts as a chance. At 1 the splash always plays; at 0.3 it plays on about 30% of
         // calls.
