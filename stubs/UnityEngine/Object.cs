@@ -240,16 +240,19 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!Serialized(f)) continue;
-                    f.SetValue(to, CopyValue(f.GetValue(from), map, 0));
+                    object v = CopyValue(f.GetValue(from), map, 0);
+                    if (v != Unserialized) f.SetValue(to, v);
                 }
             }
         }
 
         private static bool Serialized(FieldInfo f)
         {
-            if (f.IsInitOnly || f.IsNotSerialized || f.IsLiteral) return false;
+            if (f.IsInitOnly || f.IsLiteral || (f.Attributes & FieldAttributes.NotSerialized) != 0) return false;
             return f.IsPublic || f.GetCustomAttribute<SerializeField>() != null;
         }
+
+        private static readonly object Unserialized = new object();
 
         private static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
         {
@@ -261,24 +264,26 @@ namespace UnityEngine
             if (v is Array arr)
             {
                 Array a = Array.CreateInstance(t.GetElementType(), arr.Length);
-                for (int i = 0; i < arr.Length; i++) a.SetValue(CopyValue(arr.GetValue(i), map, depth + 1), i);
+                for (int i = 0; i < arr.Length; i++) a.SetValue(Element(CopyValue(arr.GetValue(i), map, depth + 1)), i);
                 return a;
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var list = (IList)Activator.CreateInstance(t);
-                foreach (object o in (IList)v) list.Add(CopyValue(o, map, depth + 1));
+                foreach (object o in (IList)v) list.Add(Element(CopyValue(o, map, depth + 1)));
                 return list;
             }
-            if (t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t) && !(v is IDictionary))
+            if ((t.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(t) && !(v is IDictionary))
             {
                 object copy = Activator.CreateInstance(t, true);
                 CopyFields(v, copy, map);
                 return copy;
             }
             // Unity does not serialize anything else, so the copy keeps what its constructor made.
-            return null;
+            return Unserialized;
         }
+
+        private static object Element(object v) { return v == Unserialized ? null : v; }
 
         // Instantiate of a plain asset (a mesh, a material, a ScriptableObject).
         internal virtual Object CloneAsset()

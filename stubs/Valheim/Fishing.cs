@@ -280,7 +280,7 @@ public class FishingFloat : MonoBehaviour
             if (reeling && !surging) Utils.Pull(fb, new Vector3(home.x, fish.transform.position.y, home.z), 1f, pull, 1f, 1f, true);
             Utils.Pull(m_body, fish.transform.position, 0.2f, m_moveForce, 1f, 0.3f);
             m_lineLength = Vector3.Distance(top.position, transform.position);
-            if (m_lineStress > 3f || m_lineLength > m_maxDistance)
+            if (m_lineStress > 4f || m_lineLength > m_maxDistance)
             {
                 Message("$msg_fishing_linebroke", true);
                 m_lineBreakEffect.Create(transform.position, Quaternion.identity);
@@ -430,9 +430,8 @@ public class Fish : MonoBehaviour, Hoverable, Interactable
             {
                 Vector3 away = transform.position - owner.transform.position;
                 away.y = 0f;
-                Swim(transform.position + away.normalized * 3f, m_speed * 1.5f);
+                Swim(transform.position + away.normalized * 3f, m_speed);
             }
-            else m_body.linearVelocity *= 0.9f;
             return;
         }
         if (m_heading != null && !m_heading.Waiting()) m_heading = null;

@@ -45,7 +45,7 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public SharedData m_shared = new SharedData();
-        public GameObject m_dropPrefab;
+        [NonSerialized] public GameObject m_dropPrefab;
         public Vector2i m_gridPos;
         [NonSerialized] public bool m_equipped;
         [NonSerialized] public Dictionary<string, string> m_customData = new Dictionary<string, string>();

@@ -127,7 +127,8 @@ public static class VanillaWorld
         GameObject fx = Effect("fx_float_hitwater", "splash");
         GameObject swing = Effect("sfx_fishingrod_swing", "fishingrod_swing");
         GameObject craft = Effect("sfx_craft_done", "craft_done");
-        prefabs.AddRange(new[] { fx, swing, craft });
+        GameObject slide = Effect("sfx_slide", "slide");
+        prefabs.AddRange(new[] { fx, swing, craft, slide });
 
         foreach (var f in Fishes) items.Add(FishPrefab(f.name, f.word, items.First(i => i.name == f.bait), f.chance, fx));
 
@@ -161,7 +162,7 @@ public static class VanillaWorld
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table.GetComponent<PieceTable>();
         items.Add(hammer);
         prefabs.AddRange(items);
-        prefabs.Add(PlayerPrefab());
+        prefabs.Add(PlayerPrefab(slide));
 
         GameObject sceneGo = new GameObject("_ZNetScene");
         sceneGo.SetActive(false);
@@ -312,7 +313,7 @@ public static class VanillaWorld
         }
     }
 
-    private static GameObject PlayerPrefab()
+    private static GameObject PlayerPrefab(GameObject slide)
     {
         GameObject g = Prefab("Player");
         g.layer = LayerMask.NameToLayer("character");
@@ -331,7 +332,7 @@ public static class VanillaWorld
         wisp.transform.SetParent(g.transform, false);
         wisp.AddComponent<ParticleSystemForceField>().endRange = 10f;
         wisp.AddComponent<Demister>();
-        g.AddComponent<Player>();
+        g.AddComponent<Player>().m_slideEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = slide } };
         g.AddComponent<PlayerController>();
         return g;
     }

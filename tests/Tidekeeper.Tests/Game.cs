@@ -46,6 +46,8 @@ namespace Tidekeeper.Tests
             p.transform.position = Edge;
             p.transform.rotation = Quaternion.identity;
             p.SetLookDir(Vector3.forward);
+            p.m_customData.Clear();
+            HarmonyLib.AccessTools.Field(typeof(Journal), "_for").SetValue(null, null);
             Inventory inv = p.GetInventory();
             foreach (var i in inv.GetAllItems().ToList()) inv.RemoveItem(i);
             inv.AddItem(VanillaWorld.DB.GetItemPrefab("FishingRod"), 1);
@@ -56,6 +58,43 @@ namespace Tidekeeper.Tests
             AudioLog.Plays.Clear();
             Loop.Run(0.2f);
         }
+
+        // Draws the rod for the given time and lets go; the float that lands.
+        internal static FishingFloat Cast(float hold = 2.6f)
+        {
+            Input.Press(KeyCode.Mouse0);
+            Loop.Run(hold);
+            Input.Release(KeyCode.Mouse0);
+            Loop.Run(2f);
+            return FishingFloat.FindFloat(Player);
+        }
+
+        // A cast, a fish under the float that nibbles, and the block that sets the hook.
+        internal static Fish Hook(string kind = "Fish1", float hold = 2.6f)
+        {
+            FishingFloat ff = Cast(hold);
+            Fish fish = VanillaWorld.SpawnFish(kind, ff.transform.position + Vector3.down);
+            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            Input.Press(KeyCode.Mouse1);
+            Loop.Run(0.1f);
+            return fish;
+        }
+
+        // Reels the way a player does, letting go in a surge, a head shake or the red, until done.
+        internal static bool Play(System.Func<bool> done, float seconds = 40f)
+        {
+            for (float t = 0f; t < seconds; t += 0.02f)
+            {
+                if (done()) return true;
+                FightState st = Fight.Shown;
+                bool ease = st != null && (st.Phase == 1 || st.Phase == 3 || st.Tension >= 0.7f);
+                if (ease) Input.Release(KeyCode.Mouse1); else Input.Press(KeyCode.Mouse1);
+                Loop.Frame();
+            }
+            return done();
+        }
+
+        internal static bool Hanging => Fight.Shown != null && Fight.Shown.Hanging;
 
         internal static GameObject Prefab(string name) { return ZNetScene.instance.GetPrefab(name); }
 
