@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
+// Unity's serializer goes by [Serializable] and [NonSerialized], which .NET marks obsolete for its own serializers.
+#pragma warning disable SYSLIB0050
+
 namespace UnityEngine
 {
     public enum HideFlags

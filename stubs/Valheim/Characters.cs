@@ -290,6 +290,41 @@ public class Player : Humanoid
         if (i != null) i.Interact(this, hold, alt);
     }
 
+    // A station of the recipe's kind within reach, at the level the recipe needs.
+    private CraftingStation StationFor(Recipe recipe)
+    {
+        if (recipe.m_craftingStation == null) return null;
+        return FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).FirstOrDefault(s =>
+            s.m_name == recipe.m_craftingStation.m_name && s.m_level >= recipe.m_minStationLevel
+            && Vector3.Distance(s.transform.position, transform.position) < 5f);
+    }
+
+    private bool Pay(Piece.Requirement[] needs)
+    {
+        if (needs.Any(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)) return false;
+        foreach (Piece.Requirement r in needs) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        return true;
+    }
+
+    /// <summary>Makes an open recipe's item at a station nearby, from its resources in the bag.</summary>
+    public bool Craft(Recipe recipe)
+    {
+        CraftingStation station = StationFor(recipe);
+        if (!recipe.m_enabled || station == null || !m_inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount)
+            || !Pay(recipe.m_resources)) return false;
+        m_inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        station.m_craftItemDoneEffects.Create(station.transform.position, Quaternion.identity);
+        return true;
+    }
+
+    /// <summary>Builds a piece from the hammer's table: paid from the bag, an instance of its prefab.</summary>
+    public GameObject PlacePiece(GameObject prefab, Vector3 at, Quaternion rot)
+    {
+        PieceTable table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        if (table == null || !table.m_pieces.Contains(prefab) || !Pay(prefab.GetComponent<Piece>().m_resources)) return null;
+        return Instantiate(prefab, at, rot);
+    }
+
     /// <summary>Eats a food: its status effect runs for its time.</summary>
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item)
     {

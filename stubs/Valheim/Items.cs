@@ -383,6 +383,7 @@ public class PieceTable : MonoBehaviour
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
+    public int m_level = 1;
     public EffectList m_craftItemDoneEffects = new EffectList();
 }
 
