@@ -1,14 +1,14 @@
 // Stand-in for Unity's IMGUI and screen (UnityEngine.Screen, Font, GUI, GUIStyle, GUISkin, GUIContent,
 // GUIUtility, Event): written from how the mod calls it. Nothing is rendered: each frame's OnGUI passes
-// run over Layout, the frame's mouse and key events and Repaint; the Repaint pass records what is drawn
-// (GUIRecord), and a click that falls in a button's rect makes that button return true.
+// run over Layout, the frame's mouse, wheel and key events and Repaint; the Repaint pass records what is
+// drawn (GUIRecord), and a click that falls in a button's rect makes that button return true.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
@@ -253,16 +253,13 @@ namespace UnityEngine
         public EventType type { get; private set; }
         public int button { get; internal set; }
         public KeyCode keyCode { get; internal set; }
+        public Vector2 delta { get; internal set; }
 
         // In the space the current GUI.matrix (and area or scroll view) draws in.
-        public Vector2 mousePosition
-        {
-            get
-            {
-                Vector2 p = GUI.matrix.inverse.MultiplyPoint3x4(m_screen);
-                return p - Layout.Origin;
-            }
-        }
+        public Vector2 mousePosition => Point - Layout.Origin;
+
+        // In GUI.matrix space, before any area or scroll view.
+        internal Vector2 Point => GUI.matrix.inverse.MultiplyPoint3x4(m_screen);
 
         public void Use() { type = EventType.Used; }
     }
@@ -307,6 +304,8 @@ namespace UnityEngine
             var events = new List<Event> { new Event(EventType.Layout, mouse) };
             for (int b = 0; b < 2; b++)
                 if (Input.GetMouseButtonDown(b)) events.Add(new Event(EventType.MouseDown, mouse) { button = b });
+            // Turning the wheel toward the player (down) scrolls content up: delta.y is positive.
+            if (Input.mouseScrollDelta.y != 0f) events.Add(new Event(EventType.ScrollWheel, mouse) { delta = new Vector2(0f, -Input.mouseScrollDelta.y) });
             foreach (KeyCode k in Input.DownThisFrame.OrderBy(k => k).ToList())
                 if (k < KeyCode.Mouse0 || k > KeyCode.Mouse6) events.Add(new Event(EventType.KeyDown, mouse) { keyCode = k });
             events.Add(new Event(EventType.Repaint, mouse));

@@ -45,8 +45,7 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical,
             GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options)
         {
-            Layout.BeginScroll(scrollPosition, alwaysShowVertical, verticalScrollbar, background ?? GUIStyle.none, options);
-            return scrollPosition;
+            return Layout.BeginScroll(scrollPosition, alwaysShowVertical, verticalScrollbar, background ?? GUIStyle.none, options);
         }
 
         public static void EndScrollView() { Layout.End(); }
@@ -174,8 +173,9 @@ namespace UnityEngine
         }
 
         // The view takes the rest of its parent's height unless given one; its content is a vertical
-        // group shifted by the scroll, seen through the view.
-        internal static void BeginScroll(Vector2 scroll, bool alwaysVertical, GUIStyle bar, GUIStyle background, GUILayoutOption[] options)
+        // group shifted by the scroll, seen through the view. The wheel over the view scrolls it, 20 px
+        // a step, no further than its content (as measured earlier in the frame) reaches.
+        internal static Vector2 BeginScroll(Vector2 scroll, bool alwaysVertical, GUIStyle bar, GUIStyle background, GUILayoutOption[] options)
         {
             Group parent = Top;
             Options(options, out float? fw, out float? fh, out bool? ew);
@@ -187,12 +187,20 @@ namespace UnityEngine
             parent.Advance(view, m);
             bool barShown = bar != null && (alwaysVertical || seen.size.y > view.height - pad.vertical);
             float barWidth = barShown ? bar.fixedWidth + bar.margin.horizontal : 0f;
+            Rect? clip = Cut(new Rect(parent.Origin + view.position, view.size), parent.Clip);
+            Event e = Event.current;
+            if (e != null && e.type == EventType.ScrollWheel && clip.Value.Contains(e.Point))
+            {
+                scroll.y = Mathf.Clamp(scroll.y + e.delta.y * 20f, 0f, Mathf.Max(0f, seen.size.y + pad.vertical - view.height));
+                e.Use();
+            }
             Vector2 o = parent.Origin + view.position + new Vector2(pad.left, pad.top) - scroll;
             Push(new Group
             {
                 Rect = new Rect(0f, 0f, Mathf.Max(0f, view.width - pad.horizontal - barWidth), 0f),
-                Origin = o, Clip = Cut(new Rect(parent.Origin + view.position, view.size), parent.Clip),
+                Origin = o, Clip = clip,
             });
+            return scroll;
         }
 
         internal static void End()

@@ -79,6 +79,9 @@ public class Character : MonoBehaviour
     public float GetSkillFactor(Skills.SkillType skill) { return m_skills != null ? m_skills.GetSkillFactor(skill) : 0f; }
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) { if (m_skills != null) m_skills.RaiseSkill(skill, value); }
 
+    /// <summary>The character's health has run out: it is dead from now on.</summary>
+    public void OnDeath() { m_dead = true; }
+
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 }
 

@@ -128,7 +128,8 @@ public static class VanillaWorld
         GameObject swing = Effect("sfx_fishingrod_swing", "fishingrod_swing");
         GameObject craft = Effect("sfx_craft_done", "craft_done");
         GameObject slide = Effect("sfx_slide", "slide");
-        prefabs.AddRange(new[] { fx, swing, craft, slide });
+        GameObject levelup = Effect("fx_skill_levelup", "skill_levelup");
+        prefabs.AddRange(new[] { fx, swing, craft, slide, levelup });
 
         foreach (var f in Fishes) items.Add(FishPrefab(f.name, f.word, items.First(i => i.name == f.bait), f.chance, fx));
 
@@ -162,7 +163,7 @@ public static class VanillaWorld
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table.GetComponent<PieceTable>();
         items.Add(hammer);
         prefabs.AddRange(items);
-        prefabs.Add(PlayerPrefab(slide));
+        prefabs.Add(PlayerPrefab(slide, levelup));
 
         GameObject sceneGo = new GameObject("_ZNetScene");
         sceneGo.SetActive(false);
@@ -313,7 +314,7 @@ public static class VanillaWorld
         }
     }
 
-    private static GameObject PlayerPrefab(GameObject slide)
+    private static GameObject PlayerPrefab(GameObject slide, GameObject levelup)
     {
         GameObject g = Prefab("Player");
         g.layer = LayerMask.NameToLayer("character");
@@ -332,7 +333,9 @@ public static class VanillaWorld
         wisp.transform.SetParent(g.transform, false);
         wisp.AddComponent<ParticleSystemForceField>().endRange = 10f;
         wisp.AddComponent<Demister>();
-        g.AddComponent<Player>().m_slideEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = slide } };
+        var player = g.AddComponent<Player>();
+        player.m_slideEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = slide } };
+        player.m_skillLevelupEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = levelup } };
         g.AddComponent<PlayerController>();
         return g;
     }
