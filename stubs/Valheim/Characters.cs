@@ -174,6 +174,7 @@ public class Player : Humanoid
     private bool m_drawing;
     private float m_drawTime;
     private Ship m_controlledShip;
+    private float m_stamina = 100f;
 
     public override bool IsDrawingBow() { return m_drawing; }
 
@@ -184,6 +185,8 @@ public class Player : Humanoid
         float need = w.m_shared.m_attack.m_drawDurationMin;
         return need > 0f ? Mathf.Clamp01(m_drawTime / need) : 1f;
     }
+
+    public float GetStamina() { return m_stamina; }
 
     public Ship GetControlledShip() { return m_controlledShip; }
 
@@ -236,6 +239,7 @@ public class Player : Humanoid
         Attack a = weapon.m_shared.m_attack.Clone();
         a.m_character = this;
         a.m_weapon = weapon;
+        m_stamina = Mathf.Max(0f, m_stamina - a.GetAttackStamina());
         m_attackUntil = Time.time + 0.6f;
         a.Fire(drawPct);
     }

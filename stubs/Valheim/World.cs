@@ -53,6 +53,12 @@ public static class VanillaWorld
         ("Fish11", "Magmafish", "FishingBaitAshlands", 0.5f), ("Fish10", "Northern salmon", "FishingBaitDeepNorth", 0.5f)
     };
 
+    // Tools swung by hand: the skill each trains.
+    private static readonly (string name, Skills.SkillType skill)[] Tools =
+    {
+        ("PickaxeAntler", Skills.SkillType.Pickaxes), ("AxeStone", Skills.SkillType.WoodCutting), ("SwordBronze", Skills.SkillType.Swords)
+    };
+
     private static readonly string[] Stations = { "piece_workbench", "forge", "blackforge", "piece_cauldron" };
 
     private static readonly (string key, string word)[] Words =
@@ -142,6 +148,12 @@ public static class VanillaWorld
         pr.m_spawnOnHit = floatPrefab;
         prefabs.AddRange(new[] { floatPrefab, projectile });
         items.Add(Rod(projectile));
+        foreach (var (name, skill) in Tools)
+        {
+            GameObject g = Item(name, Word(name), ItemType.OneHandedWeapon, 1, 2f);
+            g.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = skill;
+            items.Add(g);
+        }
 
         var pieces = new List<GameObject>();
         foreach (string s in Stations)

@@ -47,6 +47,8 @@ namespace Tidekeeper.Tests
             p.transform.rotation = Quaternion.identity;
             p.SetLookDir(Vector3.forward);
             p.m_customData.Clear();
+            p.GetSEMan().GetStatusEffects().Clear();
+            HarmonyLib.AccessTools.Field(typeof(Player), "m_stamina").SetValue(p, 100f);
             HarmonyLib.AccessTools.Field(typeof(Journal), "_for").SetValue(null, null);
             Inventory inv = p.GetInventory();
             foreach (var i in inv.GetAllItems().ToList()) inv.RemoveItem(i);
