@@ -37,7 +37,7 @@ namespace Tidekeeper
             if (w.m_shared.m_skillType == Skills.SkillType.Fishing) return true;
             if (w.m_dropPrefab != null && w.m_dropPrefab.name.StartsWith("FishingRod", System.StringComparison.Ordinal)) return true;
             // An ammo type containing "fishingbait" in any case makes a rod.
-            return !string.IsNullOrEmpty(w.m_shared.m_ammoType) && w.m_shared.m_ammoType.IndexOf("fishingbait", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            return w.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Ammo && !string.IsNullOrEmpty(w.m_shared.m_ammoType) && w.m_shared.m_ammoType.IndexOf("fishingbait", System.StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         // Only the local player's rod, and only with Auto Bait on.
