@@ -1,7 +1,7 @@
 // Stand-in for Unity's player loop, Time and Debug: written from how the mod and the game's stand-in
 // use them. Loop.Frame is the one call the host makes per frame: it advances Time, runs Start,
 // FixedUpdate in 0.02 s steps with the physics step, Update, coroutines, LateUpdate, OnGUI and
-// then the destroys queued during the frame.
+// then the destroys queued during the frame; behaviours run in their scripts' execution order.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -94,9 +94,11 @@ namespace UnityEngine
             s_behaviours.RemoveAll(b => b.m_destroyed);
         }
 
+        // In the order of their scripts' DefaultExecutionOrder (0 without one), then as they woke.
         private static List<MonoBehaviour> Live()
         {
-            return s_behaviours.Where(b => !b.m_destroyed && b.m_started && b.isActiveAndEnabled).ToList();
+            return s_behaviours.Where(b => !b.m_destroyed && b.m_started && b.isActiveAndEnabled)
+                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
         }
 
         private static void RunCoroutines()
@@ -138,6 +140,14 @@ namespace UnityEngine
                 kv.Value();
             }
         }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) { this.order = order; }
+
+        public int order { get; }
     }
 
     // Unity's messages (Awake, Update, OnGUI, ...) are found by name, whatever their access.

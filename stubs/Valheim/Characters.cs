@@ -156,6 +156,9 @@ public class Humanoid : Character
     public void SetLookDir(Vector3 dir) { m_lookDir = dir.normalized; }
 }
 
+// The player reads its input before other scripts' Update, so a window a script closes this frame
+// still holds back the key that closed it.
+[DefaultExecutionOrder(-100)]
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
