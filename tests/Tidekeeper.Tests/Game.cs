@@ -48,6 +48,8 @@ namespace Tidekeeper.Tests
             p.SetLookDir(Vector3.forward);
             p.m_customData.Clear();
             HarmonyLib.AccessTools.Field(typeof(Journal), "_for").SetValue(null, null);
+            // The world's database is loaded again, so the mod's recipes are back on it and shut.
+            ObjectDB.instance.CopyOtherDB(ObjectDB.instance);
             Inventory inv = p.GetInventory();
             foreach (var i in inv.GetAllItems().ToList()) inv.RemoveItem(i);
             inv.AddItem(VanillaWorld.DB.GetItemPrefab("FishingRod"), 1);
