@@ -50,6 +50,8 @@ namespace Tidekeeper.Tests
             p.GetSEMan().GetStatusEffects().Clear();
             HarmonyLib.AccessTools.Field(typeof(Player), "m_stamina").SetValue(p, 100f);
             HarmonyLib.AccessTools.Field(typeof(Journal), "_for").SetValue(null, null);
+            // The world's database is loaded again, so the mod's recipes are back on it and shut.
+            ObjectDB.instance.CopyOtherDB(ObjectDB.instance);
             Inventory inv = p.GetInventory();
             foreach (var i in inv.GetAllItems().ToList()) inv.RemoveItem(i);
             inv.AddItem(VanillaWorld.DB.GetItemPrefab("FishingRod"), 1);
