@@ -36,7 +36,7 @@ namespace Tidekeeper
             if (w == null || w.m_shared == null) return false;
             if (w.m_shared.m_skillType == Skills.SkillType.Fishing) return true;
             if (w.m_dropPrefab != null && w.m_dropPrefab.name.StartsWith("FishingRod", System.StringComparison.Ordinal)) return true;
-            // An ammo type containing "fishingbait" in any case makes a rod.
+            // A weapon (not the bait itself) whose ammo type contains "fishingbait" in any case is a rod.
             return w.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Ammo && !string.IsNullOrEmpty(w.m_shared.m_ammoType) && w.m_shared.m_ammoType.IndexOf("fishingbait", System.StringComparison.OrdinalIgnoreCase) >= 0;
         }
 

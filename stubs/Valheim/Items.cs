@@ -450,6 +450,12 @@ public class Skills : MonoBehaviour
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
     private readonly Dictionary<SkillType, float> m_progress = new Dictionary<SkillType, float>();
 
+    public void ResetSkills()
+    {
+        m_levels.Clear();
+        m_progress.Clear();
+    }
+
     public float GetSkillLevel(SkillType skill) { return m_levels.TryGetValue(skill, out float l) ? l : 0f; }
 
     public float GetSkillFactor(SkillType skill) { return Mathf.Clamp01(GetSkillLevel(skill) / 100f); }

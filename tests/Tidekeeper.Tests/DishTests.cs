@@ -130,7 +130,6 @@ namespace Tidekeeper.Tests
                 Object.Destroy(source.gameObject);
                 Object.Destroy(copy.gameObject);
                 ObjectDB.instance = live;
-                live.CopyOtherDB(live);
             }
         }
     }

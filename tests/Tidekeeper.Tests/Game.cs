@@ -49,6 +49,7 @@ namespace Tidekeeper.Tests
             p.m_customData.Clear();
             p.GetSEMan().GetStatusEffects().Clear();
             HarmonyLib.AccessTools.Field(typeof(Player), "m_stamina").SetValue(p, 100f);
+            p.GetComponent<Skills>().ResetSkills();
             HarmonyLib.AccessTools.Field(typeof(Journal), "_for").SetValue(null, null);
             // The world's database is loaded again, so the mod's recipes are back on it and shut.
             ObjectDB.instance.CopyOtherDB(ObjectDB.instance);

@@ -84,9 +84,7 @@ namespace Tidekeeper.Tests
                 Plugin.PrimitiveRod.Value = Plugin.RodParts.Value = Plugin.Dishes.Value = true;
                 Object.Destroy(source.gameObject);
                 Object.Destroy(copy.gameObject);
-                // The live world registers again, so the mod's recipes are the live ones.
                 ObjectDB.instance = live;
-                live.CopyOtherDB(live);
             }
         }
     }
