@@ -17,19 +17,11 @@ namespace Tidekeeper.Tests
 
         private static InventoryGrid Chest => Game.Private<InventoryGrid>(Gui, "m_containerGrid");
 
-        private static Inventory Bag => Game.Player.GetInventory();
-
-        private static ItemDrop.ItemData Give(string prefab, int n = 1)
-        {
-            Bag.AddItem(Game.Prefab(prefab), n);
-            return Bag.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
-        }
-
         // Only the given bait in the bag, none of the basic bait the reset gave.
         private static void OnlyBait(string prefab, int n)
         {
-            Bag.RemoveItem(Bag.GetAllItems().Single(i => i.m_dropPrefab.name == "FishingBait"));
-            Give(prefab, n);
+            Game.Bag.RemoveItem(Game.Bag.GetAllItems().Single(i => i.m_dropPrefab.name == "FishingBait"));
+            Game.Give(prefab, n);
         }
 
         // The inventory opens and the player right-clicks the pouch in the bag.
@@ -77,11 +69,11 @@ namespace Tidekeeper.Tests
         public void J9_PouchBaitIsCastUnusedAndTheHookedFishsBaitLeavesThePouch()
         {
             OnlyBait("FishingBaitForest", 5);
-            Open(Give(Pouch.PrefabName));
+            Open(Game.Give(Pouch.PrefabName));
             Gui.OnStackAll();
             Inventory pouch = Chest.GetInventory();
             Gui.Hide();
-            Assert.DoesNotContain(Bag.GetAllItems(), Baits.IsBait);
+            Assert.DoesNotContain(Game.Bag.GetAllItems(), Baits.IsBait);
 
             FishingFloat ff = Game.Cast();
             Assert.Null(Game.Player.GetAmmoItem());
@@ -105,15 +97,15 @@ namespace Tidekeeper.Tests
         [Fact]
         public void J10_ThePouchOpensTakesOnlyBaitsIntoTheirPocketsAndKeepsThemAndTheMark()
         {
-            ItemDrop.ItemData wood = Give("Wood", 3), cave = Give("FishingBaitCave", 4);
-            Open(Give(Pouch.PrefabName));
+            ItemDrop.ItemData wood = Game.Give("Wood", 3), cave = Game.Give("FishingBaitCave", 4);
+            Open(Game.Give(Pouch.PrefabName));
             Assert.True(Gui.m_container.gameObject.activeSelf);
             Assert.Equal("Bait Pouch", Gui.m_containerName.text);
             InventoryGrid grid = Chest;
-            Assert.False(grid.DropItem(Bag, wood, 3, new Vector2i(0, 0)));
-            Assert.True(grid.DropItem(Bag, cave, 4, new Vector2i(0, 0)));
+            Assert.False(grid.DropItem(Game.Bag, wood, 3, new Vector2i(0, 0)));
+            Assert.True(grid.DropItem(Game.Bag, cave, 4, new Vector2i(0, 0)));
             Loop.Frame();
-            Assert.Contains(wood, Bag.GetAllItems());
+            Assert.Contains(wood, Game.Bag.GetAllItems());
             ItemDrop.ItemData held = grid.GetInventory().GetItemAt(3, 0);
             Assert.Equal(("FishingBaitCave", 4, "4"), (held.m_dropPrefab.name, held.m_stack, Gui.m_containerWeight.text));
 
@@ -130,7 +122,7 @@ namespace Tidekeeper.Tests
             var saved = new ZPackage();
             Game.Player.Save(saved);
             Game.Player.Load(new ZPackage(saved.GetBase64()));
-            Open(Bag.GetAllItems().Single(i => i.m_dropPrefab.name == Pouch.PrefabName));
+            Open(Game.Bag.GetAllItems().Single(i => i.m_dropPrefab.name == Pouch.PrefabName));
             Assert.Equal(4, grid.GetInventory().GetItemAt(3, 0).m_stack);
             Assert.True(grid.GetElement(3, 0, 5).m_equiped.enabled);
         }
@@ -145,7 +137,7 @@ namespace Tidekeeper.Tests
             Assert.DoesNotContain(Enumerable.Range(0, 20), _ => perch.TestBate(ff));
             Assert.Contains(Enumerable.Range(0, 20), _ => troll.TestBate(ff));
             // Basic bait picked up while the float is out is on the list within a second.
-            Give("FishingBait", 1);
+            Game.Give("FishingBait", 1);
             Loop.Run(1.1f);
             Assert.Contains(Enumerable.Range(0, 20), _ => perch.TestBate(ff));
         }
@@ -154,7 +146,7 @@ namespace Tidekeeper.Tests
         public void ThePrimitiveRodTakesOnlyBasicBaitAndSaysSo()
         {
             OnlyBait("FishingBaitForest", 5);
-            Game.Player.EquipItem(Give("TK_PrimitiveRod"));
+            Game.Player.EquipItem(Game.Give("TK_PrimitiveRod"));
             Input.Press(KeyCode.Mouse0);
             Loop.Run(0.5f);
             Assert.False(Game.Player.IsDrawingBow());
@@ -162,33 +154,33 @@ namespace Tidekeeper.Tests
 
             // With basic bait in the bag too it casts with that alone, and uses up no bait.
             Input.Release(KeyCode.Mouse0);
-            Give("FishingBait", 3);
+            Game.Give("FishingBait", 3);
             FishingFloat ff = Game.Cast(1f);
-            Assert.Equal(("FishingBait", 8), (Baits.Carried(ff), Bag.GetAllItems().Where(Baits.IsBait).Sum(i => i.m_stack)));
+            Assert.Equal(("FishingBait", 8), (Baits.Carried(ff), Game.Bag.GetAllItems().Where(Baits.IsBait).Sum(i => i.m_stack)));
         }
 
         [Fact]
         public void StackAllPutsOnlyBaitsInTheirPocketsAndTakeAllEmptiesThePouch()
         {
-            Give("FishingBaitOcean", 7);
-            ItemDrop.ItemData wood = Give("Wood", 3);
-            Open(Give(Pouch.PrefabName));
+            Game.Give("FishingBaitOcean", 7);
+            ItemDrop.ItemData wood = Game.Give("Wood", 3);
+            Open(Game.Give(Pouch.PrefabName));
             Gui.OnStackAll();
             Loop.Frame();
             Inventory pouch = Chest.GetInventory();
             Assert.Equal((20, 7, "27"), (pouch.GetItemAt(0, 0).m_stack, pouch.GetItemAt(0, 1).m_stack, Gui.m_containerWeight.text));
-            Assert.DoesNotContain(Bag.GetAllItems(), Baits.IsBait);
-            Assert.Contains(wood, Bag.GetAllItems());
+            Assert.DoesNotContain(Game.Bag.GetAllItems(), Baits.IsBait);
+            Assert.Contains(wood, Game.Bag.GetAllItems());
 
             Gui.OnTakeAll();
             Assert.Empty(pouch.GetAllItems());
-            Assert.Equal((20, 7), (Bag.CountItems("$item_fishingbait"), Bag.CountItems("$item_fishingbaitocean")));
+            Assert.Equal((20, 7), (Game.Bag.CountItems("$item_fishingbait"), Game.Bag.CountItems("$item_fishingbaitocean")));
         }
 
         [Fact]
         public void AnUnreadablePouchIsLeftAsItWas()
         {
-            ItemDrop.ItemData pouch = Give(Pouch.PrefabName);
+            ItemDrop.ItemData pouch = Game.Give(Pouch.PrefabName);
             pouch.m_customData["dalvolin.Tidekeeper.baits"] = "not a pouch";
             Open(pouch);
             Assert.False(Gui.m_container.gameObject.activeSelf);

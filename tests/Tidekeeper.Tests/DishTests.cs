@@ -8,14 +8,6 @@ namespace Tidekeeper.Tests
     {
         public DishTests() { Game.Start(); }
 
-        private static Inventory Bag => Game.Player.GetInventory();
-
-        private static ItemDrop.ItemData Give(string prefab, int n = 1)
-        {
-            Bag.AddItem(Game.Prefab(prefab), n);
-            return Bag.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
-        }
-
         // The player opens the bag and right-clicks the dish.
         private static void Eat(ItemDrop.ItemData dish)
         {
@@ -30,7 +22,7 @@ namespace Tidekeeper.Tests
         // One swing of the tool taken in hand, and the stamina it cost.
         private static float Swing(string tool)
         {
-            Game.Player.EquipItem(Give(tool));
+            Game.Player.EquipItem(Game.Give(tool));
             float before = Game.Player.GetStamina();
             Input.Tap(KeyCode.Mouse0);
             Loop.Run(0.8f);
@@ -54,10 +46,10 @@ namespace Tidekeeper.Tests
             GameObject cauldron = Object.Instantiate(Game.Prefab("piece_cauldron"), Game.Player.transform.position + Vector3.left * 2f, Quaternion.identity);
             try
             {
-                Give("Mushroom", 2);
-                Give("Carrot");
+                Game.Give("Mushroom", 2);
+                Game.Give("Carrot");
                 Assert.True(Game.Player.Craft(stew));
-                Eat(Bag.GetAllItems().Single(i => i.m_dropPrefab.name == "TK_TrollfishStew"));
+                Eat(Game.Bag.GetAllItems().Single(i => i.m_dropPrefab.name == "TK_TrollfishStew"));
                 Assert.Equal(8f, Swing("PickaxeAntler"), 3);
                 Assert.Equal(10f, Swing("SwordBronze"), 3);
             }
@@ -73,7 +65,7 @@ namespace Tidekeeper.Tests
             {
                 foreach (Ship s in ships) s.GetComponent<Rigidbody>().useGravity = false;
                 Game.Player.SetControlledShip(ships[0]);
-                Eat(Give("TK_SailorsChowder"));
+                Eat(Game.Give("TK_SailorsChowder"));
                 float[] before = ships.Select(s => s.GetComponent<Rigidbody>().linearVelocity.magnitude).ToArray();
                 Loop.Run(1f);
                 float[] gain = ships.Select((s, i) => s.GetComponent<Rigidbody>().linearVelocity.magnitude - before[i]).ToArray();
@@ -92,7 +84,7 @@ namespace Tidekeeper.Tests
         public void TheAnglerFilletWidensTheWispOnceAndPutsItBack()
         {
             ParticleSystemForceField wisp = Game.Player.GetComponentInChildren<Demister>().m_forceField;
-            Eat(Give("TK_AnglerFillet"));
+            Eat(Game.Give("TK_AnglerFillet"));
             Loop.Run(1.5f);
             Assert.Equal(15f, wisp.endRange, 3);
             Loop.Run(1.5f);

@@ -18,8 +18,6 @@ namespace Tidekeeper.Tests
 
         private static bool Said(string text) { return MessageHud.Shown.Any(m => m.Contains(text)); }
 
-        private static bool Played(string clip) { return AudioLog.Plays.Any(p => p.Clip == clip); }
-
         private static FishingFloat Float => FishingFloat.FindFloat(Game.Player);
 
         [Fact]
@@ -172,14 +170,14 @@ namespace Tidekeeper.Tests
             FishingFloat ff = Game.Cast();
             Input.Press(KeyCode.Mouse1);
             Loop.Run(0.5f);
-            Assert.True(Played("Tidekeeper_Click"));
+            Assert.True(Game.Played("Tidekeeper_Click"));
             Input.Release(KeyCode.Mouse1);
             Fish fish = VanillaWorld.SpawnFish("Fish1", ff.transform.position + Vector3.down);
             ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
             Input.Press(KeyCode.Mouse1);
             Loop.Run(15f);
-            Assert.True(Played("Tidekeeper_Fray1"));
-            Assert.True(Played("Tidekeeper_Crack"));
+            Assert.True(Game.Played("Tidekeeper_Fray1"));
+            Assert.True(Game.Played("Tidekeeper_Crack"));
             Assert.All(AudioLog.Plays.Where(p => p.Clip.StartsWith("Tidekeeper_")), p => Assert.Equal("Sfx", p.Group));
         }
 
@@ -201,7 +199,7 @@ namespace Tidekeeper.Tests
             Assert.True(line.widthMultiplier > 1.3f);
             Assert.NotEqual(Color.white, line.startColor);
             Assert.True(jittered && shook);
-            Assert.True(Played("slide"));
+            Assert.True(Game.Played("slide"));
             Loop.Run(10f);
             Assert.True(Said("The line broke"));
             Assert.Null(Float);

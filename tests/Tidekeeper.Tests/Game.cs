@@ -101,6 +101,16 @@ namespace Tidekeeper.Tests
 
         internal static bool Hanging => Fight.Shown != null && Fight.Shown.Hanging;
 
+        internal static Inventory Bag => Player.GetInventory();
+
+        internal static ItemDrop.ItemData Give(string prefab, int n = 1)
+        {
+            Bag.AddItem(Prefab(prefab), n);
+            return Bag.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
+        }
+
+        internal static bool Played(string clip) { return AudioLog.Plays.Any(p => p.Clip == clip); }
+
         internal static GameObject Prefab(string name) { return ZNetScene.instance.GetPrefab(name); }
 
         internal static T Private<T>(object o, string field)

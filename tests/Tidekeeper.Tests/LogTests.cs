@@ -34,8 +34,6 @@ namespace Tidekeeper.Tests
             }
         }
 
-        private static bool Played(string clip) { return AudioLog.Plays.Any(p => p.Clip == clip); }
-
         private static void Click(string button)
         {
             Input.Click(GUIRecord.Items.First(i => i.Kind == "button" && i.Text == button).Rect.center);
@@ -165,15 +163,14 @@ namespace Tidekeeper.Tests
         public void J17_CatchesReleasesEscapesAndPickupsAreLoggedAndSurviveAReload()
         {
             var catches = new List<FightState> { Land(KeyCode.E) };
-            Assert.True(catches[0].FirstCatch && Played("Tidekeeper_First") && Played("skill_levelup"));
+            Assert.True(catches[0].FirstCatch && Game.Played("Tidekeeper_First") && Game.Played("skill_levelup"));
             catches.Add(Land(KeyCode.R));
-            // Kept until one beats the bests so far, which plays the record's fanfare.
-            do
-            {
-                AudioLog.Plays.Clear();
-                catches.Add(Land(KeyCode.E));
-            } while (!catches.Last().NewRecord && catches.Count < 8);
-            Assert.True(Played("Tidekeeper_Record") && Played("skill_levelup"));
+            // With the bests so far set low, the next fish kept is a record and plays the record's fanfare.
+            Journal.Entry low = Journal.All(Game.Player)["Fish1"];
+            low.BestCm = low.BestKg = 0f;
+            AudioLog.Plays.Clear();
+            catches.Add(Land(KeyCode.E));
+            Assert.True(catches[2].NewRecord && Game.Played("Tidekeeper_Record") && Game.Played("skill_levelup"));
             Fish gone = Game.Hook();
             gone.m_escapeMin = gone.m_escapeMax = gone.m_escapeMaxPerLevel = 0f;
             Input.Release(KeyCode.Mouse1);
@@ -185,7 +182,7 @@ namespace Tidekeeper.Tests
             // Every catch but the one let go was kept, and so was the fish picked up.
             Journal.Entry e = Journal.All(Game.Player)["Fish1"];
             Assert.Equal((true, catches.Count, 1, 1), (e.Caught, e.Kept, e.Released, e.Escaped));
-            Assert.Equal((catches.Max(c => c.LenCm), catches.Max(c => c.Kg)), (e.BestCm, e.BestKg));
+            Assert.Equal((catches[2].LenCm, catches[2].Kg), (e.BestCm, e.BestKg));
             FightState last = catches.Last();
             Assert.Contains(Game.Player.GetInventory().GetAllItems(), i => i.m_customData.TryGetValue(Journal.SizeKey, out string s)
                 && s == FormattableString.Invariant($"{last.LenCm:0.0}|{last.Kg:0.00}"));

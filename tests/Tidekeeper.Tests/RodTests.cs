@@ -10,14 +10,6 @@ namespace Tidekeeper.Tests
     {
         public RodTests() { Game.Start(); }
 
-        private static Inventory Bag => Game.Player.GetInventory();
-
-        private static ItemDrop.ItemData Give(string prefab, int n = 1)
-        {
-            Bag.AddItem(Game.Prefab(prefab), n);
-            return Bag.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
-        }
-
         private static Recipe RecipeOf(string item) { return ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == item); }
 
         private static float Out(FishingFloat ff) { return CastTweaks.Flat(ff.transform.position, Game.Player.transform.position); }
@@ -25,8 +17,8 @@ namespace Tidekeeper.Tests
         // A piece built with the hammer, its resources given first.
         private static GameObject Build(string piece, Vector3 at, params (string, int)[] needs)
         {
-            foreach (var (item, n) in needs) Give(item, n);
-            Game.Player.EquipItem(Give("Hammer"));
+            foreach (var (item, n) in needs) Game.Give(item, n);
+            Game.Player.EquipItem(Game.Give("Hammer"));
             return Game.Player.PlacePiece(Game.Prefab(piece), at, Quaternion.identity);
         }
 
@@ -65,13 +57,13 @@ namespace Tidekeeper.Tests
             GameObject bench = Build("piece_workbench", Game.Edge + new Vector3(1.5f, 0f, -1.5f));
             try
             {
-                Game.Player.EquipItem(Bag.GetAllItems().First(i => i.m_dropPrefab.name == "FishingRod"));
+                Game.Player.EquipItem(Game.Bag.GetAllItems().First(i => i.m_dropPrefab.name == "FishingRod"));
                 Loop.Run(0.1f);
                 float vanilla = Out(Game.Cast());
-                Give("Wood", 4); Give("Resin", 2); Give("LeatherScraps", 2);
+                Game.Give("Wood", 4); Game.Give("Resin", 2); Game.Give("LeatherScraps", 2);
                 Assert.True(Game.Player.Craft(RecipeOf("TK_PrimitiveRod")));
-                Assert.Equal(0, Bag.CountItems("$item_wood"));
-                ItemDrop.ItemData rod = Bag.GetAllItems().Single(i => i.m_dropPrefab.name == "TK_PrimitiveRod");
+                Assert.Equal(0, Game.Bag.CountItems("$item_wood"));
+                ItemDrop.ItemData rod = Game.Bag.GetAllItems().Single(i => i.m_dropPrefab.name == "TK_PrimitiveRod");
                 Game.Player.EquipItem(rod);
                 Loop.Run(0.1f);
                 FishingFloat ff = Game.Cast();
@@ -110,7 +102,7 @@ namespace Tidekeeper.Tests
         public void J13_TheStandsWindowFitsAPartFromTheBagAndARightClickGivesItBack()
         {
             ItemDrop.ItemData rod = Game.Player.GetCurrentWeapon();
-            Give("TK_Part_Line_3");
+            Game.Give("TK_Part_Line_3");
             GameObject stand = OpenStand();
             try
             {
@@ -125,10 +117,10 @@ namespace Tidekeeper.Tests
                 Click(SlotAt("Line"));
                 Click(Shown("Bronze Fishing Line").Rect.center);
                 Assert.Equal(3, Parts.TierOn(rod, Parts.Slot.Line));
-                Assert.Equal(0, Bag.CountItems("Bronze Fishing Line"));
+                Assert.Equal(0, Game.Bag.CountItems("Bronze Fishing Line"));
                 Click(SlotAt("Line"), 1);
                 Assert.Equal(0, Parts.TierOn(rod, Parts.Slot.Line));
-                Assert.Equal(1, Bag.CountItems("Bronze Fishing Line"));
+                Assert.Equal(1, Game.Bag.CountItems("Bronze Fishing Line"));
             }
             finally
             {
