@@ -38,9 +38,6 @@ namespace BepInEx.Bootstrap
             }
         }
 
-        /// <summary>Forgets the loaded plugins, for a test that loads again (not a BepInEx API).</summary>
-        public static void Reset() { PluginInfos.Clear(); }
-
         private static IEnumerable<Type> Types(Assembly a)
         {
             try { return a.GetTypes(); }

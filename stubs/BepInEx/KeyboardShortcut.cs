@@ -23,8 +23,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => m_modifiers ?? Array.Empty<KeyCode>();
 
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld(); }
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld(); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld(); }
 
         private bool ModifiersHeld() { return Modifiers.All(Input.GetKey); }
 
