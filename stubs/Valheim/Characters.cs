@@ -21,7 +21,6 @@ public interface Interactable
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     public EffectList m_slideEffects = new EffectList();
 
     protected Rigidbody m_body;
@@ -399,7 +398,7 @@ public class PlayerController : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None }
+    public enum AttackType { Horizontal, Projectile }
 
     public AttackType m_attackType = AttackType.Horizontal;
     public float m_attackStamina = 10f;

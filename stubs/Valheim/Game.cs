@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
-public enum LiquidType { Water, Tar, All = 10 }
+public enum LiquidType { Water, All = 10 }
 
 public static class Utils
 {
@@ -85,7 +85,7 @@ public class Localization
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 
     public static MessageHud instance;
 
@@ -113,7 +113,6 @@ public static class ZInput
 
     public static bool GetButtonDown(string name) { return Key(name) != KeyCode.None && Input.GetKeyDown(Key(name)); }
     public static bool GetButton(string name) { return Key(name) != KeyCode.None && Input.GetKey(Key(name)); }
-    public static bool GetButtonUp(string name) { return Key(name) != KeyCode.None && Input.GetKeyUp(Key(name)); }
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return Input.GetKeyDown(key); }
     public static bool GetKey(KeyCode key, bool logWarning = true) { return Input.GetKey(key); }
 

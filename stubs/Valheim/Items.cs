@@ -36,8 +36,7 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization,
-            Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Fish
+            Material, Consumable, OneHandedWeapon, Bow, Ammo, TwoHandedWeapon, Tool, Fish
         }
 
         public int m_stack = 1;
@@ -109,19 +108,16 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() { return m_name; }
     public int GetWidth() { return m_width; }
     public int GetHeight() { return m_height; }
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
@@ -157,8 +153,6 @@ public class Inventory
         ItemDrop drop = prefab.GetComponent<ItemDrop>();
         return drop != null && Room(drop.m_itemData) >= (stack < 0 ? drop.m_itemData.m_stack : stack);
     }
-
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1) { return Room(item) >= (stack < 0 ? item.m_stack : stack); }
 
     public bool AddItem(GameObject prefab, int amount)
     {
@@ -336,11 +330,6 @@ public class ObjectDB : MonoBehaviour
     {
         return m_itemByHash.TryGetValue(name.GetStableHashCode(), out GameObject g) ? g : null;
     }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        return m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-    }
 }
 
 public class Recipe : ScriptableObject
@@ -356,7 +345,7 @@ public class Recipe : ScriptableObject
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, All }
+    public enum PieceCategory { Misc }
 
     public string m_name = "";
     public string m_description = "";
@@ -443,8 +432,7 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104
+        None = 0, Swords = 1, Pickaxes = 12, WoodCutting = 13, Fishing = 104
     }
 
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
@@ -529,8 +517,8 @@ public class SEMan
 
 public class HitData
 {
-    public enum DamageType { Blunt, Slash, Pierce, Chop, Pickaxe, Fire, Frost, Lightning, Poison, Spirit }
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageType { Blunt, Fire, Frost, Poison }
+    public enum DamageModifier { Normal, Resistant }
 
     [Serializable]
     public struct DamageModPair

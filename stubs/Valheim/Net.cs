@@ -39,13 +39,11 @@ public struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() { return UserID == 0 && ID == 0; }
     public bool Equals(ZDOID other) { return UserID == other.UserID && ID == other.ID; }
     public override bool Equals(object obj) { return obj is ZDOID o && Equals(o); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ (int)ID; }
     public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
     public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
-    public override string ToString() { return UserID + ":" + ID; }
 }
 
 public class ZDO
@@ -55,14 +53,10 @@ public class ZDO
     public readonly ZDOID m_uid = new ZDOID(1, ++s_next);
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
-    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
 
     public void Set(int hash, string value) { m_strings[hash] = value; }
     public void Set(int hash, int value) { m_ints[hash] = value; }
-    public void Set(int hash, float value) { m_floats[hash] = value; }
     public string GetString(int hash, string defaultValue = "") { return m_strings.TryGetValue(hash, out string v) ? v : defaultValue; }
-    public int GetInt(int hash, int defaultValue = 0) { return m_ints.TryGetValue(hash, out int v) ? v : defaultValue; }
-    public float GetFloat(int hash, float defaultValue = 0f) { return m_floats.TryGetValue(hash, out float v) ? v : defaultValue; }
 }
 
 public static class ZDOVars
@@ -150,17 +144,11 @@ public class ZPackage
 
     public void Write(int v) { m_writer.Write(v); }
     public void Write(float v) { m_writer.Write(v); }
-    public void Write(bool v) { m_writer.Write(v); }
-    public void Write(long v) { m_writer.Write(v); }
     public void Write(string v) { m_writer.Write(v ?? ""); }
-    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
 
     public int ReadInt() { return m_reader.ReadInt32(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
-    public bool ReadBool() { return m_reader.ReadBoolean(); }
-    public long ReadLong() { return m_reader.ReadInt64(); }
     public string ReadString() { return m_reader.ReadString(); }
-    public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
 
     public byte[] GetArray() { return m_stream.ToArray(); }
     public string GetBase64() { return Convert.ToBase64String(GetArray()); }

@@ -198,7 +198,6 @@ public class Menu : MonoBehaviour
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
 
-    public void Show() { m_visible = true; }
     public void Hide() { m_visible = false; }
 
     // Esc opens the menu, and closes it again.
@@ -218,8 +217,6 @@ public class Minimap : MonoBehaviour
 
     public static bool IsOpen() { return instance != null && instance.m_large; }
 
-    public void SetMapMode(bool large) { m_large = large; }
-
     private void Update()
     {
         if (ZInput.GetButtonDown("Map")) m_large = !m_large;
@@ -236,7 +233,6 @@ public class StoreGui : MonoBehaviour
     public static bool IsVisible() { return instance != null && instance.m_visible; }
 
     public void Show() { m_visible = true; }
-    public void Hide() { m_visible = false; }
 }
 
 public class Chat : MonoBehaviour
