@@ -6,7 +6,7 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     // The record of every play, for the host and the tests (not a Unity API).
     public static class AudioLog
@@ -37,10 +37,8 @@ namespace UnityEngine
         [SerializeField] private float m_maxDistance = 500f;
         [SerializeField] private float m_dopplerLevel = 1f;
         [SerializeField] private AudioMixerGroup m_outputAudioMixerGroup;
-        private float m_playingUntil = float.NegativeInfinity;
 
         public AudioClip clip { get { return m_clip; } set { m_clip = value; } }
-        public float volume { get { return m_volume; } set { m_volume = Mathf.Clamp01(value); } }
         public float pitch { get { return m_pitch; } set { m_pitch = value; } }
         public bool loop { get { return m_loop; } set { m_loop = value; } }
         public bool playOnAwake { get { return m_playOnAwake; } set { m_playOnAwake = value; } }
@@ -50,9 +48,6 @@ namespace UnityEngine
         public float maxDistance { get { return m_maxDistance; } set { m_maxDistance = value; } }
         public float dopplerLevel { get { return m_dopplerLevel; } set { m_dopplerLevel = value; } }
         public AudioMixerGroup outputAudioMixerGroup { get { return m_outputAudioMixerGroup; } set { m_outputAudioMixerGroup = value; } }
-
-        // The clip started with Play sounds until it ends, or until Stop when it loops.
-        public bool isPlaying => isActiveAndEnabled && Time.time < m_playingUntil;
 
         internal override void Wake()
         {
@@ -64,14 +59,8 @@ namespace UnityEngine
         public void Play()
         {
             if (m_clip == null || !Playable()) return;
-            float pitch = Mathf.Abs(m_pitch) < 1e-6f ? 1e-6f : Mathf.Abs(m_pitch);
-            m_playingUntil = m_loop ? float.PositiveInfinity : Time.time + m_clip.length / pitch;
             Record(m_clip, m_volume);
         }
-
-        public void Stop() { m_playingUntil = float.NegativeInfinity; }
-
-        public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -112,11 +101,6 @@ namespace UnityEngine
 
         private AudioClip() { }
 
-        public int samples => m_data.Length / m_channels;
-        public int channels => m_channels;
-        public int frequency => m_frequency;
-        public float length => (float)samples / m_frequency;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
@@ -131,14 +115,6 @@ namespace UnityEngine
             int start = offsetSamples * m_channels;
             if (data == null || start < 0 || start > m_data.Length) return false;
             Array.Copy(data, 0, m_data, start, Math.Min(data.Length, m_data.Length - start));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * m_channels;
-            if (data == null || start < 0 || start > m_data.Length) return false;
-            Array.Copy(m_data, start, data, 0, Math.Min(data.Length, m_data.Length - start));
             return true;
         }
 

@@ -15,8 +15,6 @@ namespace UnityEngine
         private bool m_activeSelf = true;
         private bool m_building;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -33,7 +31,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_activeSelf;
 
@@ -55,8 +52,6 @@ namespace UnityEngine
             if (!was && activeInHierarchy) Wake();
             else if (was && !activeInHierarchy) foreach (Behaviour b in Walk().OfType<Behaviour>()) b.Disabled();
         }
-
-        public bool CompareTag(string t) { return tag == t; }
 
         // ---- components ----
 
@@ -87,17 +82,6 @@ namespace UnityEngine
         {
             foreach (Component c in m_components) if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
         }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
@@ -187,23 +171,11 @@ namespace UnityEngine
             set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; }
         }
 
-        public string tag
-        {
-            get { return m_gameObject.tag; }
-            set { m_gameObject.tag = value; }
-        }
-
-        public bool CompareTag(string t) { return m_gameObject.CompareTag(t); }
-
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return m_gameObject.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return m_gameObject.TryGetComponent(out component); }
-        public T[] GetComponents<T>() { return m_gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return m_gameObject.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() { return m_gameObject.GetComponentInParent<T>(); }
 
         internal virtual void Wake()
         {
@@ -273,12 +245,6 @@ namespace UnityEngine
             Loop.StartCoroutine(co);
             return co;
         }
-
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stopped = true; }
-
-        public void StopAllCoroutines() { Loop.StopCoroutines(this); }
-
-        public static void print(object message) { Console.WriteLine(message); }
     }
 
     public class YieldInstruction { }
@@ -294,7 +260,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal float WaitUntil;
-        internal bool Stopped;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -316,12 +281,6 @@ namespace UnityEngine
             get { return m_parent; }
             set { SetParent(value, true); }
         }
-
-        public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) { return m_children[index]; }
-
-        public void SetParent(Transform p) { SetParent(p, true); }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -375,39 +334,12 @@ namespace UnityEngine
             set { m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
-        public Vector3 lossyScale
-        {
-            get
-            {
-                Vector3 s = m_localScale;
-                return m_parent == null ? s : Vector3.Scale(m_parent.lossyScale, s);
-            }
-        }
-
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
-        public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
-
-        public void Rotate(Vector3 eulers) { m_localRotation = m_localRotation * Quaternion.Euler(eulers); }
-        public void LookAt(Vector3 worldPosition) { rotation = Quaternion.LookRotation(worldPosition - position); }
-
-        public void SetPositionAndRotation(Vector3 p, Quaternion r)
-        {
-            position = p;
-            rotation = r;
-        }
 
         // A path of child names separated by '/', as Unity's Transform.Find takes it.
         public Transform Find(string n)
@@ -428,9 +360,5 @@ namespace UnityEngine
         }
     }
 
-    public class RectTransform : Transform
-    {
-        public Vector2 sizeDelta;
-        public Vector2 anchoredPosition;
-    }
+    public class RectTransform : Transform { }
 }

@@ -10,11 +10,11 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, MiddleRight }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Overflow }
 
     // The screen's size in pixels; the host may change it between frames.
     public static class Screen
@@ -65,20 +65,12 @@ namespace UnityEngine
     {
         public static readonly GUIContent none = new GUIContent("");
 
-        public GUIContent() { }
-
         public GUIContent(string text)
         {
             this.text = text;
         }
 
-        public GUIContent(Texture image)
-        {
-            this.image = image;
-        }
-
         public string text { get; set; } = "";
-        public Texture image { get; set; }
     }
 
     public class GUIStyle
@@ -286,8 +278,6 @@ namespace UnityEngine
         }
 
         public static IReadOnlyList<Item> Items { get; internal set; } = new Item[0];
-
-        public static Item Find(string textContains) { return Items.FirstOrDefault(i => i.Text.Contains(textContains)); }
 
         public static string Text() { return string.Join("\n", Items.Where(i => i.Text.Length > 0).Select(i => i.Text)); }
     }

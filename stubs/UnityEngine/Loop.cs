@@ -16,13 +16,10 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float unscaledTime => s_frameTime;
-        public static float unscaledDeltaTime => s_frameDelta;
         public static float realtimeSinceStartup => s_frameTime;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
 
-        internal static float s_frameTime, s_frameDelta;
+        internal static float s_frameTime;
     }
 
     public static class Loop
@@ -42,11 +39,6 @@ namespace UnityEngine
             if (Step(co)) s_coroutines.Add(co);
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine co in s_coroutines) if (co.Owner == owner) co.Stopped = true;
-        }
-
         internal static void Later(float seconds, Action a)
         {
             s_later.Add(new KeyValuePair<float, Action>(Time.time + seconds, a));
@@ -63,7 +55,6 @@ namespace UnityEngine
         public static void Frame(float dt = 0.02f)
         {
             Time.frameCount++;
-            Time.s_frameDelta = dt;
             Time.s_frameTime += dt;
             Input.BeginFrame();
 
@@ -105,7 +96,7 @@ namespace UnityEngine
         {
             foreach (Coroutine co in s_coroutines.ToList())
             {
-                if (co.Stopped || co.Owner == null || !co.Owner.isActiveAndEnabled) { s_coroutines.Remove(co); continue; }
+                if (co.Owner == null || !co.Owner.isActiveAndEnabled) { s_coroutines.Remove(co); continue; }
                 if (Time.time < co.WaitUntil) continue;
                 if (!Step(co)) s_coroutines.Remove(co);
             }
@@ -176,7 +167,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine(message); }
         public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.WriteLine("Error: " + message); }
 

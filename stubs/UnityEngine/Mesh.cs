@@ -12,17 +12,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public struct BoneWeight
-    {
-        public int boneIndex0 { get; set; }
-        public int boneIndex1 { get; set; }
-        public int boneIndex2 { get; set; }
-        public int boneIndex3 { get; set; }
-        public float weight0 { get; set; }
-        public float weight1 { get; set; }
-        public float weight2 { get; set; }
-        public float weight3 { get; set; }
-    }
+    public struct BoneWeight { }
 
     public sealed class Mesh : Object
     {
@@ -85,11 +75,6 @@ namespace UnityEngine
                 while (m_submeshes.Count < value) m_submeshes.Add(new int[0]);
                 if (m_submeshes.Count > value) m_submeshes.RemoveRange(value, m_submeshes.Count - value);
             }
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            return Read(m_submeshes[submesh], "triangles");
         }
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)

@@ -13,12 +13,6 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public Keyframe(float time, float value)
-        {
-            this.time = time;
-            this.value = value;
-        }
-
         public float time { get; set; }
         public float value { get; set; }
     }
@@ -36,11 +30,6 @@ namespace UnityEngine
         {
             get { return (Keyframe[])m_keys.Clone(); }
             set { m_keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         }
 
         // Straight lines between the keys, held flat before the first and after the last.

@@ -14,18 +14,11 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -62,8 +55,6 @@ namespace UnityEngine
         {
             return other is Object o ? this == o : other == null && m_destroyed;
         }
-
-        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
         private static bool IsNull(Object o) { return o is null || o.m_destroyed; }
 
@@ -151,11 +142,6 @@ namespace UnityEngine
             return (T)Copy(original, null, false, null, null);
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Copy(original, parent, false, null, null);
-        }
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             return (T)Copy(original, parent, worldPositionStays, null, null);
@@ -164,11 +150,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)Copy(original, null, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Copy(original, parent, true, position, rotation);
         }
 
         private static Object Copy(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)

@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public class Rigidbody : Component
     {
@@ -17,23 +17,15 @@ namespace UnityEngine
         [SerializeField] private bool m_isKinematic;
         [SerializeField] private bool m_useGravity = true;
         [SerializeField] private float m_mass = 1f;
-        [SerializeField] private float m_drag;
         private Vector3 m_velocity;
-        private Vector3 m_angularVelocity;
 
         public Rigidbody() { s_all.Add(this); }
 
         public Vector3 linearVelocity { get { return m_velocity; } set { m_velocity = value; } }
-        public Vector3 velocity { get { return m_velocity; } set { m_velocity = value; } }
-        public Vector3 angularVelocity { get { return m_angularVelocity; } set { m_angularVelocity = value; } }
         public bool isKinematic { get { return m_isKinematic; } set { m_isKinematic = value; } }
         public bool useGravity { get { return m_useGravity; } set { m_useGravity = value; } }
-        public float mass { get { return m_mass; } set { m_mass = value; } }
-        public float linearDamping { get { return m_drag; } set { m_drag = value; } }
-        public float drag { get { return m_drag; } set { m_drag = value; } }
 
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
-        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 
         public void MovePosition(Vector3 p) { transform.position = p; }
         public void MoveRotation(Quaternion r) { transform.rotation = r; }
@@ -53,7 +45,6 @@ namespace UnityEngine
         {
             if (m_isKinematic || !gameObject.activeInHierarchy) return;
             if (m_useGravity) m_velocity += Physics.gravity * step;
-            m_velocity *= 1f / (1f + m_drag * step);
             transform.position += m_velocity * step;
         }
     }
@@ -69,7 +60,6 @@ namespace UnityEngine
 
         public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
         public bool isTrigger { get { return m_isTrigger; } set { m_isTrigger = value; } }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // The collider's own box in local space.
         internal virtual Bounds LocalBox() { return new Bounds(Vector3.zero, Vector3.one); }
@@ -109,7 +99,6 @@ namespace UnityEngine
         [SerializeField] private float m_radius = 0.5f;
 
         public Vector3 center { get { return m_center; } set { m_center = value; } }
-        public float radius { get { return m_radius; } set { m_radius = value; } }
 
         internal override Bounds LocalBox() { return new Bounds(m_center, Vector3.one * (2f * m_radius)); }
     }
@@ -122,9 +111,6 @@ namespace UnityEngine
         [SerializeField] private int m_direction = 1;
 
         public Vector3 center { get { return m_center; } set { m_center = value; } }
-        public float radius { get { return m_radius; } set { m_radius = value; } }
-        public float height { get { return m_height; } set { m_height = value; } }
-        public int direction { get { return m_direction; } set { m_direction = value; } }
 
         internal override Bounds LocalBox()
         {
@@ -142,7 +128,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_collider;
-        public Transform transform => m_collider != null ? m_collider.transform : null;
     }
 
     public static class Physics
@@ -157,12 +142,6 @@ namespace UnityEngine
         {
             Rigidbody.s_all.RemoveAll(b => b.m_destroyed);
             foreach (Rigidbody b in Rigidbody.s_all.ToArray()) if (!b.m_destroyed) b.Step(step);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Nearest(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         }
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
@@ -275,13 +254,6 @@ namespace UnityEngine
     {
         private static readonly string[] s_names = BuildNames();
 
-        private int m_Mask;
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
-
         private static string[] BuildNames()
         {
             var names = new string[32];
@@ -301,11 +273,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string layerName) { return layerName == null ? -1 : Array.IndexOf(s_names, layerName); }
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
-        }
 
         public static int GetMask(params string[] layerNames)
         {

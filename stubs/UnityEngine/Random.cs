@@ -13,9 +13,6 @@ namespace UnityEngine
         /// <summary>min to max, both included.</summary>
         public static float Range(float min, float max) { return min + (max - min) * value; }
 
-        /// <summary>min included, max excluded.</summary>
-        public static int Range(int min, int max) { return max <= min ? min : s_rng.Next(min, max); }
-
         public static Vector2 insideUnitCircle
         {
             get

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
 }
 
 namespace UnityEngine
@@ -127,8 +127,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { m_textures[name] = value; }
 
         public void EnableKeyword(string keyword) { m_keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
 
         // The shader's properties with their defaults, keeping what `keep` already holds for them.
         private void Defaults(Shader s, Material keep)
@@ -181,15 +179,6 @@ namespace UnityEngine
         // The first read replaces the shared material with this renderer's own copy; later reads return it.
         public Material material => m_materials.Length > 0 ? Instance(0) : null;
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_materials.Length; i++) Instance(i);
-                return (Material[])m_materials.Clone();
-            }
-        }
-
         private Material Instance(int slot)
         {
             Material shared = m_materials[slot];
@@ -241,39 +230,18 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) { m_positions[index] = position; }
-        public Vector3 GetPosition(int index) { return m_positions[index]; }
     }
 
     public class MeshFilter : Component
     {
         [SerializeField] private Mesh m_mesh;
-        private Mesh m_instance;
 
         public Mesh sharedMesh { get { return m_mesh; } set { m_mesh = value; } }
-
-        // Like renderer.material: the first read gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh == null || ReferenceEquals(m_mesh, m_instance)) return m_mesh;
-                m_instance = (Mesh)m_mesh.CloneAsset();
-                m_instance.name = m_mesh.name + " Instance";
-                m_mesh = m_instance;
-                return m_mesh;
-            }
-        }
     }
 
     public class Camera : Behaviour
     {
         [SerializeField] private float m_fieldOfView = 60f;
-        [SerializeField] private float m_nearClipPlane = 0.3f;
-        [SerializeField] private float m_farClipPlane = 1000f;
-
-        public float fieldOfView { get { return m_fieldOfView; } set { m_fieldOfView = value; } }
-        public float nearClipPlane { get { return m_nearClipPlane; } set { m_nearClipPlane = value; } }
-        public float farClipPlane { get { return m_farClipPlane; } set { m_farClipPlane = value; } }
 
         // The first enabled camera on an active object.
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);

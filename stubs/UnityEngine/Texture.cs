@@ -11,7 +11,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear }
     public enum RenderTextureFormat { ARGB32 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { sRGB }
 
     public class Texture : Object
     {
@@ -144,13 +144,6 @@ namespace UnityEngine
                     if (dx < 0 || dy < 0 || dx >= m_width || dy >= m_height) continue;
                     m_pixels[dy * m_width + dx] = Stored(from.m_pixels[sy * from.width + sx]);
                 }
-        }
-
-        // A new size; the pixels start over as transparent black.
-        public bool Reinitialize(int width, int height)
-        {
-            Allocate(width, height);
-            return true;
         }
 
         internal void Load(int w, int h, Color32[] pixels)
