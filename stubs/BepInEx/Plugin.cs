@@ -36,18 +36,14 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
 
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
 
         public override string ToString() { return Metadata.Name + " " + Metadata.Version; }
     }
@@ -58,7 +54,7 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute");
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = meta };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
         }

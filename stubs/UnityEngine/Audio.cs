@@ -13,11 +13,9 @@ namespace UnityEngine
     {
         public sealed class Play
         {
-            public AudioSource Source;
             public string Clip;
             public float Volume;
             public float Pitch;
-            public float Time;
             public string Group;
         }
 
@@ -83,11 +81,9 @@ namespace UnityEngine
         {
             AudioLog.Plays.Add(new AudioLog.Play
             {
-                Source = this,
                 Clip = clip.name,
                 Volume = volume,
                 Pitch = m_pitch,
-                Time = Time.time,
                 Group = m_outputAudioMixerGroup != null ? m_outputAudioMixerGroup.name : null
             });
         }

@@ -180,12 +180,12 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            IMGUI.Record("label", text, position, style?.normal.background);
+            IMGUI.Record("label", text, position);
         }
 
         public static void Box(Rect position, GUIContent content, GUIStyle style)
         {
-            IMGUI.Record("box", content?.text, position, style?.normal.background);
+            IMGUI.Record("box", content?.text, position);
         }
 
         public static bool Button(Rect position, string text, GUIStyle style)
@@ -195,18 +195,18 @@ namespace UnityEngine
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            IMGUI.Record("button", content?.text, position, style?.normal.background);
+            IMGUI.Record("button", content?.text, position);
             return IMGUI.Clicked(position);
         }
 
         public static void DrawTexture(Rect position, Texture image)
         {
-            IMGUI.Record("texture", "", position, image);
+            IMGUI.Record("texture", "", position);
         }
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
         {
-            IMGUI.Record("texture", "", position, image);
+            IMGUI.Record("texture", "", position);
         }
     }
 
@@ -244,7 +244,6 @@ namespace UnityEngine
 
         public EventType type { get; private set; }
         public int button { get; internal set; }
-        public KeyCode keyCode { get; internal set; }
         public Vector2 delta { get; internal set; }
 
         // In the space the current GUI.matrix (and area or scroll view) draws in.
@@ -261,20 +260,16 @@ namespace UnityEngine
     {
         public sealed class Item
         {
-            internal Item(string kind, string text, Rect rect, Texture texture, Color color)
+            internal Item(string kind, string text, Rect rect)
             {
                 Kind = kind;
                 Text = text;
                 Rect = rect;
-                Texture = texture;
-                Color = color;
             }
 
             public string Kind { get; }
             public string Text { get; }
             public Rect Rect { get; }
-            public Texture Texture { get; }
-            public Color Color { get; }
         }
 
         public static IReadOnlyList<Item> Items { get; internal set; } = new Item[0];
@@ -297,7 +292,7 @@ namespace UnityEngine
             // Turning the wheel toward the player (down) scrolls content up: delta.y is positive.
             if (Input.mouseScrollDelta.y != 0f) events.Add(new Event(EventType.ScrollWheel, mouse) { delta = new Vector2(0f, -Input.mouseScrollDelta.y) });
             foreach (KeyCode k in Input.DownThisFrame.OrderBy(k => k).ToList())
-                if (k < KeyCode.Mouse0 || k > KeyCode.Mouse6) events.Add(new Event(EventType.KeyDown, mouse) { keyCode = k });
+                if (k < KeyCode.Mouse0 || k > KeyCode.Mouse6) events.Add(new Event(EventType.KeyDown, mouse));
             events.Add(new Event(EventType.Repaint, mouse));
 
             foreach (Event e in events)
@@ -317,7 +312,7 @@ namespace UnityEngine
 
         // During Repaint: the item with its visible rect in screen pixels (the bounds of its corners
         // through GUI.matrix). Items outside the area or scroll view they are drawn in are not seen.
-        internal static void Record(string kind, string text, Rect position, Texture texture)
+        internal static void Record(string kind, string text, Rect position)
         {
             if (!s_repaint || !Layout.Visible(position, out Rect r)) return;
             Matrix4x4 m = GUI.matrix;
@@ -327,7 +322,7 @@ namespace UnityEngine
             Vector3 d = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax, 0f));
             float x0 = Mathf.Min(a.x, b.x, c.x, d.x), x1 = Mathf.Max(a.x, b.x, c.x, d.x);
             float y0 = Mathf.Min(a.y, b.y, c.y, d.y), y1 = Mathf.Max(a.y, b.y, c.y, d.y);
-            s_items.Add(new GUIRecord.Item(kind, text ?? "", new Rect(x0, y0, x1 - x0, y1 - y0), texture, GUI.color));
+            s_items.Add(new GUIRecord.Item(kind, text ?? "", new Rect(x0, y0, x1 - x0, y1 - y0)));
         }
 
         // A left mouse down inside the rect (and inside the visible part of its area) clicks it.

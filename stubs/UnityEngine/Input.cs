@@ -29,7 +29,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static readonly List<(KeyCode key, bool press)> s_pending = new List<(KeyCode, bool)>();
         private static readonly HashSet<KeyCode> s_tapped = new HashSet<KeyCode>();
         private static float s_scroll, s_pendingScroll;
@@ -73,20 +72,19 @@ namespace UnityEngine
         /// <summary>Lets every key go at once, without key-up events.</summary>
         public static void ResetAll()
         {
-            s_held.Clear(); s_down.Clear(); s_up.Clear(); s_pending.Clear(); s_tapped.Clear();
+            s_held.Clear(); s_down.Clear(); s_pending.Clear(); s_tapped.Clear();
             s_scroll = s_pendingScroll = 0f;
         }
 
         internal static void BeginFrame()
         {
             s_down.Clear();
-            s_up.Clear();
             foreach (KeyCode k in new List<KeyCode>(s_held))
-                if (s_tapped.Contains(k) && !s_pending.Contains((k, true))) { s_held.Remove(k); s_up.Add(k); s_tapped.Remove(k); }
+                if (s_tapped.Contains(k) && !s_pending.Contains((k, true))) { s_held.Remove(k); s_tapped.Remove(k); }
             foreach (var (key, press) in s_pending)
             {
                 if (press && s_held.Add(key)) s_down.Add(key);
-                else if (!press && s_held.Remove(key)) s_up.Add(key);
+                else if (!press) s_held.Remove(key);
             }
             s_pending.Clear();
             s_scroll = s_pendingScroll;

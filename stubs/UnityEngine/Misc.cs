@@ -61,10 +61,8 @@ namespace UnityEngine.UI
     public class Image : Behaviour
     {
         [SerializeField] private Color m_color = Color.white;
-        [SerializeField] private Sprite m_sprite;
 
         public Color color { get { return m_color; } set { m_color = value; } }
-        public Sprite sprite { get { return m_sprite; } set { m_sprite = value; } }
     }
 
     public class InputField : Behaviour

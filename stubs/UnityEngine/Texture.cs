@@ -216,8 +216,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        // In pixels from the rect's bottom left, as Unity reports it.
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
@@ -232,7 +230,6 @@ namespace UnityEngine
             {
                 texture = texture,
                 rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 pixelsPerUnit = pixelsPerUnit
             };
         }

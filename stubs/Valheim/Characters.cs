@@ -172,7 +172,6 @@ public class Player : Humanoid
 
     private Vector3 m_moveDir;
     private bool m_run;
-    private bool m_attackHold;
     private bool m_drawing;
     private float m_drawTime;
     private Ship m_controlledShip;
@@ -208,7 +207,6 @@ public class Player : Humanoid
         m_moveDir = movedir;
         m_run = run;
         m_blocking = blockHold;
-        m_attackHold = attackHold;
         if (jump && IsOnGround() && m_body != null) m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 6f, m_body.linearVelocity.z);
         if (dodge && IsOnGround() && m_body != null) m_body.linearVelocity += transform.forward * 6f;
         ItemDrop.ItemData w = GetCurrentWeapon();

@@ -54,7 +54,6 @@ public class InventoryGrid : MonoBehaviour
                 InventoryElement el = GetElement(x, y, m_width);
                 ItemDrop.ItemData item = inventory.GetItemAt(x, y);
                 el.m_icon.enabled = item != null;
-                el.m_icon.sprite = item != null ? item.GetIcon() : null;
                 el.m_icon.color = item == dragItem && item != null ? new Color(1f, 1f, 1f, 0.5f) : Color.white;
                 el.m_equiped.enabled = item != null && item.m_equipped;
             }

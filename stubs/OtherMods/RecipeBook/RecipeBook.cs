@@ -50,9 +50,7 @@ namespace RecipeBook
 
     public static class Nearby
     {
-        public static int Stations;
-
-        // The stations seen near the player are looked for again on the next refresh.
-        public static void Forget() { Stations = 0; }
+        // Forgets the stations seen near the player; this stand-in keeps none.
+        public static void Forget() { }
     }
 }
