@@ -65,9 +65,7 @@ public static class VanillaWorld
     {
         ("msg_fishing_linebroke", "The line broke"), ("msg_fishing_lost", "The fish got away"),
         ("msg_fishing_hooked", "Hooked!"), ("msg_fishing_missed", "Missed it"), ("msg_fishing_catched", "Caught:"),
-        ("KEY_Use", "E"), ("KEY_Hide", "R"), ("inventory_pickup", "Pick up"), ("item_fishingrod", "Fishing rod"),
-        ("item_hammer", "Hammer"), ("piece_workbench", "Workbench"), ("piece_forge", "Forge"),
-        ("piece_blackforge", "Black forge"), ("piece_cauldron", "Cauldron")
+        ("KEY_Use", "E"), ("KEY_Hide", "R"), ("inventory_pickup", "Pick up")
     };
 
     // The rod's model: boxes along its length (centre, size). Their triangles, twelve a box in this
