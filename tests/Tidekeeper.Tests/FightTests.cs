@@ -44,8 +44,7 @@ namespace Tidekeeper.Tests
             float after = CastTweaks.Flat(ff.transform.position, Game.Player.transform.position);
             Assert.InRange(before - after, 1.1f, 1.3f);
             Input.Release(KeyCode.Mouse1);
-            Fish fish = VanillaWorld.SpawnFish("Fish1", ff.transform.position + Vector3.down);
-            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            Fish fish = Game.Nibble(ff);
             Input.Press(KeyCode.Mouse1);
             Loop.Run(0.1f);
             Assert.Equal(fish, ff.GetCatch());
@@ -55,8 +54,7 @@ namespace Tidekeeper.Tests
         public void J4_BlockingLaterThanTheGamesHalfSecondStillHooks()
         {
             FishingFloat ff = Game.Cast();
-            Fish fish = VanillaWorld.SpawnFish("Fish1", ff.transform.position + Vector3.down);
-            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            Fish fish = Game.Nibble(ff);
             Loop.Run(0.8f);
             Input.Press(KeyCode.Mouse1);
             Loop.Run(0.1f);
@@ -69,8 +67,7 @@ namespace Tidekeeper.Tests
             // A tier-5 fish is wary: 1 - 0.24 = 0.76 s; a hook of tier 7 adds 0.4 s.
             Assert.Equal(0.76f, 1f - Parts.FishWary(5), 3);
             FishingFloat ff = Game.Cast();
-            Fish fish = VanillaWorld.SpawnFish("Fish3", ff.transform.position + Vector3.down);
-            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            Fish fish = Game.Nibble(ff, "Fish3");
             Loop.Run(0.9f);
             Input.Press(KeyCode.Mouse1);
             Loop.Run(0.1f);
@@ -172,8 +169,7 @@ namespace Tidekeeper.Tests
             Loop.Run(0.5f);
             Assert.True(Game.Played("Tidekeeper_Click"));
             Input.Release(KeyCode.Mouse1);
-            Fish fish = VanillaWorld.SpawnFish("Fish1", ff.transform.position + Vector3.down);
-            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            Fish fish = Game.Nibble(ff);
             Input.Press(KeyCode.Mouse1);
             Loop.Run(15f);
             Assert.True(Game.Played("Tidekeeper_Fray1"));

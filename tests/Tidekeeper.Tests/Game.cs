@@ -74,12 +74,18 @@ namespace Tidekeeper.Tests
             return FishingFloat.FindFloat(Player);
         }
 
+        // A fish of the kind under the float, nibbling the right bait.
+        internal static Fish Nibble(FishingFloat ff, string kind = "Fish1")
+        {
+            Fish fish = VanillaWorld.SpawnFish(kind, ff.transform.position + Vector3.down);
+            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            return fish;
+        }
+
         // A cast, a fish under the float that nibbles, and the block that sets the hook.
         internal static Fish Hook(string kind = "Fish1", float hold = 2.6f)
         {
-            FishingFloat ff = Cast(hold);
-            Fish fish = VanillaWorld.SpawnFish(kind, ff.transform.position + Vector3.down);
-            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            Fish fish = Nibble(Cast(hold), kind);
             Input.Press(KeyCode.Mouse1);
             Loop.Run(0.1f);
             return fish;

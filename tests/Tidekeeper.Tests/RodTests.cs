@@ -24,8 +24,7 @@ namespace Tidekeeper.Tests
 
         private static void Nibble(FishingFloat ff)
         {
-            Fish fish = VanillaWorld.SpawnFish("Fish1", ff.transform.position + Vector3.down);
-            ff.RPC_Nibble(0L, fish.GetComponent<ZNetView>().GetZDO().m_uid, true);
+            Game.Nibble(ff);
             Input.Press(KeyCode.Mouse1);
             Loop.Run(0.1f);
         }
