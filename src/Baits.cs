@@ -311,25 +311,26 @@ namespace Tidekeeper
             return string.IsNullOrEmpty(Carried(__instance));
         }
 
-        // 5. When a fish is hooked from a float carrying a list, one of that fish's own baits is used
-        // up, from the pouch first, then the bag.
+        // 5. When a fish is hooked from a float carrying a list, one of that fish's own baits on the
+        // list is used up, from the pouch first, then the bag.
         [HarmonyPatch(typeof(FishingFloat), nameof(FishingFloat.SetCatch))]
         [HarmonyPostfix]
         private static void Hooked(FishingFloat __instance, Fish fish)
         {
             if (fish == null) return;
-            if (string.IsNullOrEmpty(Carried(__instance))) return; // not our float: the game's own handling stands
+            var list = Carried(__instance);
+            if (string.IsNullOrEmpty(list)) return; // not our float: the game's own handling stands
             // Only the client whose local player cast the float uses up bait, from that player's
             // own inventory.
             if (!(Fight.GetOwner.Invoke(__instance) is Player p) || p != Player.m_localPlayer) return;
             var bl = FFishBaits != null ? FFishBaits.GetValue(fish) as System.Collections.IList : null;
             if (bl == null) return;
             var pouch = Pouch.InBag(p);
-            // The fish's own bait order decides which is used up. For each bait, the pouch is
-            // searched before the bag.
+            // The fish's own bait order decides which of the float's offered baits is used up. For
+            // each bait, the pouch is searched before the bag.
             foreach (var o in bl)
             {
-                if (!(o is Fish.BaitSetting bs) || bs.m_bait == null) continue;
+                if (!(o is Fish.BaitSetting bs) || bs.m_bait == null || !OnList(list, bs.m_bait.name)) continue;
                 foreach (Inventory inv in new[] { pouch, p.GetInventory() })
                 {
                     if (inv == null) continue;

@@ -122,8 +122,12 @@ namespace Tidekeeper
             if (l.Glow > 0f) c *= 1f + l.Glow;
             // Multiplying a Color scales alpha too, so alpha is reset after the glow.
             c.a = 1f;
-            // lr.material gives this renderer its own copy, leaving the shared material as it was.
-            Material m = lr.material;
+            // A tinted twin of the shared material, cached per original and tier like the float's, so
+            // a cast makes no new material and the shared material stays as it was.
+            Material src = lr.sharedMaterial;
+            string key = src.GetInstanceID() + "_line_" + tier;
+            if (!Plain.TryGetValue(key, out Material m) || m == null) Plain[key] = m = new Material(src) { name = "TK " + src.name + " line " + tier };
+            lr.sharedMaterial = m;
             if (m.HasProperty("_Color")) m.SetColor("_Color", c);
             if (m.HasProperty("_TintColor")) m.SetColor("_TintColor", c);
             if (l.Glow > 0f && m.HasProperty("_EmissionColor"))

@@ -205,6 +205,10 @@ internal static class Fight
     {
         FightState st = ff.GetComponent<FightState>()
             ?? ff.gameObject.AddComponent<FightState>();
+        // A reused state lets go of the last fish it was freeing, and its line wear goes with it.
+        StopFreeing(st, st.Fish, Flat(owner, fish.transform.position));
+        st.Wear = st.SnagTime = 0f;
+        st.WearStep = 0;
         st.Fish = fish;
         ItemDrop id = fish.GetComponent<ItemDrop>();
         // Quality is at least 1 so the per-level terms never go negative.
@@ -263,6 +267,7 @@ internal static class Fight
             }
             Calm(fish);
         }
+        LineBack(st);
         if (Shown == st)
         {
             Shown = null;
@@ -820,6 +825,10 @@ internal static class Fight
         {
             return;
         }
+        if (!st.LineTinted)
+        {
+            st.LineMaterial = r.sharedMaterial;
+        }
         Material m = r.material;
         if (m == null)
         {
@@ -851,6 +860,34 @@ internal static class Fight
                 st.LineShaderSwapped = true;
                 Plugin.Detail($"[line] no tint on the rod line's shader: drawn with Sprites/Default");
             }
+        }
+    }
+
+    /// <summary>
+    /// Puts the rod line's width, colours and material back as they were before the fight, and
+    /// destroys the material the fight instanced, whether or not the float outlives the fight.
+    /// </summary>
+    private static void LineBack(FightState st)
+    {
+        LineConnect? line = G<LineConnect>(FRodLine, st.GetComponent<FishingFloat>());
+        LineRenderer? r = line != null ? G<LineRenderer>(FLineRenderer, line) : null;
+        if (r == null)
+        {
+            return;
+        }
+        if (st.LineWidthSaved)
+        {
+            r.widthMultiplier = st.LineWidth;
+        }
+        if (st.LineColorSaved)
+        {
+            r.startColor = st.LineColorA;
+            r.endColor = st.LineColorB;
+        }
+        if (st.LineTinted && r.sharedMaterial != st.LineMaterial)
+        {
+            UnityEngine.Object.Destroy(r.sharedMaterial);
+            r.sharedMaterial = st.LineMaterial;
         }
     }
 
@@ -1163,6 +1200,7 @@ internal static class Fight
         // The catch is cleared before the float is destroyed. End is not called, so the fish is
         // not calmed or put back.
         SetCatch(ff, null);
+        LineBack(st);
         if (Shown == st)
         {
             Shown = null;

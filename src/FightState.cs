@@ -56,6 +56,7 @@ namespace Tidekeeper
         public Color LineColorA, LineColorB;   // the line's own two colours, restored when it plays out
         public bool LineColorSaved;
         public bool LineTinted;
+        public Material LineMaterial;   // the line's material before the fight instanced its own, put back when it ends
         public bool LineShaderSwapped;
         public bool LineWidthSaved;
         public float LineWidth;

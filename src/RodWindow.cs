@@ -16,6 +16,7 @@ namespace Tidekeeper
         private static ItemDrop.ItemData _rod;
         private static float _openedAt;
         private static float _closingAt = -1f;
+        private static float _amt; // how far the camera was eased in when last framed
         private static Vector3 _camPos;
         private static Quaternion _camRot;
         private static int _pick = -1;
@@ -52,6 +53,7 @@ namespace Tidekeeper
             Open = true;
             _openedAt = Time.time;
             _closingAt = -1f;
+            _amt = 0f;
             _pick = -1;
             _stand.ShowRod(_rod);
         }
@@ -107,7 +109,7 @@ namespace Tidekeeper
             if (Open && _stand != null)
             {
                 // With no rod ends the camera is left exactly where the game put it.
-                if (!_stand.RodEnds(out Vector3 g, out Vector3 tp)) return;
+                if (!_stand.RodEnds(out Vector3 g, out Vector3 tp)) { _amt = 0f; return; }
                 Vector3 mid = (g + tp) / 2f;
                 float span = Vector3.Distance(g, tp);
                 // At least 2.6 back, or 0.95 of the rod's length if longer. A rod 4 long puts the
@@ -115,10 +117,11 @@ namespace Tidekeeper
                 float back = Mathf.Max(2.6f, span * 0.95f);
                 _camPos = mid + _side * back + Vector3.up * 0.15f;
                 _camRot = Quaternion.LookRotation(mid - _camPos);
-                amt = Ease((Time.time - _openedAt) / 0.6f);
+                amt = _amt = Ease((Time.time - _openedAt) / 0.6f);
             }
+            // The ease back out starts from as far in as the camera had got.
             else if (_closingAt >= 0f && Time.time - _closingAt < 0.5f)
-                amt = 1f - Ease((Time.time - _closingAt) / 0.5f);
+                amt = _amt * (1f - Ease((Time.time - _closingAt) / 0.5f));
             else
                 return;
             pos = Vector3.Lerp(pos, _camPos, amt);

@@ -157,6 +157,13 @@ namespace Tidekeeper.Tests
             Game.Give("FishingBait", 3);
             FishingFloat ff = Game.Cast(1f);
             Assert.Equal(("FishingBait", 8), (Baits.Carried(ff), Game.Bag.GetAllItems().Where(Baits.IsBait).Sum(i => i.m_stack)));
+
+            // A fish that names the forest bait before the basic one is hooked on the basic bait, so that one is used up.
+            Fish perch = Game.Nibble(ff);
+            perch.m_baits = new List<Fish.BaitSetting> { new Fish.BaitSetting { m_bait = Game.Prefab("FishingBaitForest").GetComponent<ItemDrop>() }, perch.m_baits[0] };
+            Input.Press(KeyCode.Mouse1);
+            Loop.Run(0.1f);
+            Assert.Equal((5, 2), (Game.Bag.CountItems("$item_fishingbaitforest"), Game.Bag.CountItems("$item_fishingbait")));
         }
 
         [Fact]
