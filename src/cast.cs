@@ -1,6 +1,0 @@
-using HarmonyLib;
-using UnityEngine;
-
-namespace Tidekeeper
-{
-}
