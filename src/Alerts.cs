@@ -30,7 +30,7 @@ namespace Tidekeeper
         private static void Nibble(FishingFloat __instance, ZDOID fishID, bool correctBait)
         {
             if (!Plugin.Alerts.Value) return;
-            var nv = Fight.G<ZNetView>(FNview, __instance);
+            var nv = Fight.Get<ZNetView>(FNview, __instance);
             var local = Player.m_localPlayer;
             // The nibble RPC reaches every client that has the float, so a sound plays only where
             // the float's view is owned and the local player cast it.
@@ -54,7 +54,7 @@ namespace Tidekeeper
         {
             if (!Plugin.Alerts.Value || p == null || p != Player.m_localPlayer) return;
             string bait = GetBait(ff), list = Baits.Carried(ff);
-            float range = Fight.G<float>(FRange, ff);
+            float range = Fight.Get<float>(FRange, ff);
             int near = 0, take = 0;
             foreach (var f in Object.FindObjectsByType<Fish>(FindObjectsSortMode.None))
             {

@@ -201,8 +201,8 @@ namespace Tidekeeper
         {
             // Priority.Last runs this after other UseAmmo prefixes. Returning false skips the
             // original, so no stack is reduced.
-            var h = Fight.G<Humanoid>(FCharacter, __instance);
-            if (!Mine(h, Fight.G<ItemDrop.ItemData>(FWeapon, __instance))) return true;
+            var h = Fight.Get<Humanoid>(FCharacter, __instance);
+            if (!Mine(h, Fight.Get<ItemDrop.ItemData>(FWeapon, __instance))) return true;
             var p = (Player)h;
             var worn = p.GetAmmoItem();
             var all = All(p);
@@ -246,7 +246,7 @@ namespace Tidekeeper
         private static void Publish(FishingFloat ff, Player p)
         {
             if (p == null || p != Player.m_localPlayer || !Plugin.AutoBait.Value) return;
-            var nv = Fight.G<ZNetView>(FNview, ff);
+            var nv = Fight.Get<ZNetView>(FNview, ff);
             // Only the owner of the float's view writes its ZDO.
             if (nv == null || !nv.IsValid() || !nv.IsOwner()) return;
             var v = Names(p);
@@ -256,7 +256,7 @@ namespace Tidekeeper
 
         internal static string Carried(FishingFloat ff)
         {
-            var nv = Fight.G<ZNetView>(FNview, ff);
+            var nv = Fight.Get<ZNetView>(FNview, ff);
             // This runs on every client, owner or not. An invalid view gives "", read as no list.
             if (nv == null || !nv.IsValid()) return "";
             return nv.GetZDO().GetString(BaitsKey, "");

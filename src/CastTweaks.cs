@@ -106,8 +106,8 @@ namespace Tidekeeper
             // Saves the speeds before EmptyLine can overwrite them. CastAt starts the landing
             // timers.
             FloatInfo fi = __instance.gameObject.AddComponent<FloatInfo>();
-            fi.PullSpeed = Fight.G<float>(FPullSpeed, __instance);
-            fi.PullSpeedMax = Fight.G<float>(FPullSpeedMax, __instance);
+            fi.PullSpeed = Fight.Get<float>(FPullSpeed, __instance);
+            fi.PullSpeedMax = Fight.Get<float>(FPullSpeedMax, __instance);
             fi.CastAt = Time.time;
         }
 
@@ -117,12 +117,12 @@ namespace Tidekeeper
             FloatInfo fi = ff.GetComponent<FloatInfo>();
             // Without FloatInfo, EmptyLine never changes the line, so the field still holds the
             // float's own speed.
-            return fi != null ? fi.PullSpeed : Fight.G<float>(FPullSpeed, ff);
+            return fi != null ? fi.PullSpeed : Fight.Get<float>(FPullSpeed, ff);
         }
         internal static float PullSpeedMax(FishingFloat ff)
         {
             FloatInfo fi = ff.GetComponent<FloatInfo>();
-            return fi != null ? fi.PullSpeedMax : Fight.G<float>(FPullSpeedMax, ff);
+            return fi != null ? fi.PullSpeedMax : Fight.Get<float>(FPullSpeedMax, ff);
         }
 
         /// <summary>While nothing is hooked the line pulls at GlideSpeed, otherwise at the float's own
@@ -149,8 +149,8 @@ namespace Tidekeeper
             // where it spawns.
             if (!fi.Landed && Time.time - fi.CastAt > 0.15f)
             {
-                Rigidbody rb = Fight.G<Rigidbody>(FBody, ff);
-                ZNetView zn = Fight.G<ZNetView>(FNview, ff);
+                Rigidbody rb = Fight.Get<Rigidbody>(FBody, ff);
+                ZNetView zn = Fight.Get<ZNetView>(FNview, ff);
                 Character owner = Fight.GetOwner.Invoke(ff);
                 float liquid = LiquidLevel(ff.transform.position, 1f, LiquidType.Water);
                 // At the water line, or slowed to a stop half a second after the cast.
@@ -221,42 +221,42 @@ namespace Tidekeeper
             ItemDrop.ItemData weapon = p.GetCurrentWeapon();
             // No ammo when the weapon or the FindAmmo method is missing.
             ItemDrop.ItemData ammo = weapon != null && FindAmmo != null ? FindAmmo(p, weapon) : null;
-            GameObject proj = Fight.G<GameObject>(FProjectile, a);
-            float vel = Fight.G<float>(FVel, a);
-            float velMin = Fight.G<float>(FVelMin, a);
-            AnimationCurve curve = Fight.G<AnimationCurve>(FVelCurve, a);
+            GameObject proj = Fight.Get<GameObject>(FProjectile, a);
+            float vel = Fight.Get<float>(FVel, a);
+            float velMin = Fight.Get<float>(FVelMin, a);
+            AnimationCurve curve = Fight.Get<AnimationCurve>(FVelCurve, a);
             Attack ammoAttack = ammo != null ? ammo.m_shared.m_attack : null;
-            GameObject ammoProj = ammoAttack != null ? Fight.G<GameObject>(FProjectile, ammoAttack) : null;
+            GameObject ammoProj = ammoAttack != null ? Fight.Get<GameObject>(FProjectile, ammoAttack) : null;
             if (ammoProj != null)
             {
                 proj = ammoProj;
                 // Ammo with its own projectile adds its velocities to the rod's and replaces the
                 // draw curve.
-                vel += Fight.G<float>(FVel, ammoAttack);
-                velMin += Fight.G<float>(FVelMin, ammoAttack);
-                curve = Fight.G<AnimationCurve>(FVelCurve, ammoAttack);
+                vel += Fight.Get<float>(FVel, ammoAttack);
+                velMin += Fight.Get<float>(FVelMin, ammoAttack);
+                curve = Fight.Get<AnimationCurve>(FVelCurve, ammoAttack);
             }
             f = FlightOf(proj);
             Transform t = p.transform;
             // Height, range and offset are taken along the player's own up, forward and right.
-            pos = Origin(p, Fight.G<string>(FJoint, a)).position + t.up * Fight.G<float>(FHeight, a) +
-                  t.forward * Fight.G<float>(FRange, a) + t.right * Fight.G<float>(FOffset, a);
+            pos = Origin(p, Fight.Get<string>(FJoint, a)).position + t.up * Fight.Get<float>(FHeight, a) +
+                  t.forward * Fight.Get<float>(FRange, a) + t.right * Fight.Get<float>(FOffset, a);
             Vector3 dir = AimDir(p, pos);
-            if (Fight.G<bool>(FUseFacing, a))
+            if (Fight.Get<bool>(FUseFacing, a))
             {
                 Vector3 local = Vector3.forward;
-                if (Fight.G<bool>(FUseFacingY, a)) local.y = dir.y;
+                if (Fight.Get<bool>(FUseFacingY, a)) local.y = dir.y;
                 dir = t.TransformDirection(local);
             }
-            float angle = Fight.G<float>(FLaunchAngle, a);
+            float angle = Fight.Get<float>(FLaunchAngle, a);
             if (angle != 0f)
                 dir = Quaternion.AngleAxis(angle, Vector3.Cross(Vector3.up, dir)) * dir;
             float speed = vel;
-            if (Fight.G<bool>(FBowDraw, a))
+            if (Fight.Get<bool>(FBowDraw, a))
                 speed = Mathf.Lerp(velMin, vel, curve != null ? curve.Evaluate(pct) : pct);
             // With random velocity the prediction takes the middle of the range. With velMin 10
             // and speed 20, that is 15.
-            if (Fight.G<bool>(FRandomVel, a)) speed = (velMin + speed) * 0.5f;
+            if (Fight.Get<bool>(FRandomVel, a)) speed = (velMin + speed) * 0.5f;
             v = dir * speed;
             // pos, v and f are filled even when there is no projectile.
             return proj != null;
@@ -351,12 +351,12 @@ namespace Tidekeeper
             Projectile pj = proj != null ? proj.GetComponent<Projectile>() : null;
             if (pj != null)
             {
-                f.Gravity = Fight.G<float>(PGravity, pj);
-                f.Drag = Fight.G<float>(PDrag, pj);
-                f.Radius = Fight.G<float>(PRayRadius, pj);
-                f.Ttl = Fight.G<float>(PTtl, pj);
-                f.Water = Fight.G<bool>(PCanHitWater, pj);
-                f.SpawnOnTtl = Fight.G<bool>(PSpawnOnTtl, pj);
+                f.Gravity = Fight.Get<float>(PGravity, pj);
+                f.Drag = Fight.Get<float>(PDrag, pj);
+                f.Radius = Fight.Get<float>(PRayRadius, pj);
+                f.Ttl = Fight.Get<float>(PTtl, pj);
+                f.Water = Fight.Get<bool>(PCanHitWater, pj);
+                f.SpawnOnTtl = Fight.Get<bool>(PSpawnOnTtl, pj);
             }
             // The mask is a static field, read with a null instance. When the field is not found,
             // the mask is 0 and is recomputed below.
@@ -419,7 +419,7 @@ namespace Tidekeeper
         {
             // With no nibbler there is no nibble to extend.
             if (!Plugin.Fight.Value || FNibbler.GetValue(__instance) == null) return;
-            float ago = Time.time - Fight.G<float>(FNibbleTime, __instance);
+            float ago = Time.time - Fight.Get<float>(FNibbleTime, __instance);
             Humanoid owner = Fight.GetOwner.Invoke(__instance) as Humanoid;
             Fish fish = FNibbler.GetValue(__instance) as Fish;
             // The allowed age starts at 1 s, loses the fish's wariness and gains the hook part's
@@ -527,7 +527,7 @@ namespace Tidekeeper
         [HarmonyPostfix]
         private static void Nibble(FishingFloat __instance, ZDOID fishID, bool correctBait)
         {
-            ZNetView nview = Fight.G<ZNetView>(FNview, __instance);
+            ZNetView nview = Fight.Get<ZNetView>(FNview, __instance);
             // Only the float's owner logs, so each nibble is logged once.
             if (nview == null || !nview.IsOwner()) return;
             GameObject fish = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(fishID) : null;

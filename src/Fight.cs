@@ -79,7 +79,7 @@ internal static class Fight
     private static readonly FieldInfo FFishBody = AccessTools.Field(typeof(Fish), "m_body");
     private static readonly FieldInfo FFishNview = AccessTools.Field(typeof(Fish), "m_nview");
 
-    internal static T G<T>(FieldInfo f, object o) => (T)f.GetValue(o);
+    internal static T Get<T>(FieldInfo f, object o) => (T)f.GetValue(o);
 
     internal static bool Active => Shown != null && Shown.Fish != null;
     internal static bool HangingNow => Active && Shown!.Hanging;
@@ -123,7 +123,7 @@ internal static class Fight
     {
         // Only the owner of the float's net view runs the fight; returning true lets the game's
         // FixedUpdate run, and returning false replaces it.
-        ZNetView nv = G<ZNetView>(FNview, __instance);
+        ZNetView nv = Get<ZNetView>(FNview, __instance);
         if (nv == null || !nv.IsValid() || !nv.IsOwner())
         {
             return true;
@@ -254,7 +254,7 @@ internal static class Fight
         fish ??= st.Fish;
         if (fish != null)
         {
-            Rigidbody body = G<Rigidbody>(FFishBody, fish);
+            Rigidbody body = Get<Rigidbody>(FFishBody, fish);
             // Both the hang and freeing may have made the body kinematic; each restores the flag
             // it saved.
             if (st.Hanging && body != null)
@@ -287,8 +287,8 @@ internal static class Fight
             // from fleeing the moment it is dropped.
             OnHooked(fish, null);
             FEscapeTime.SetValue(fish, 0f);
-            FNextEscape.SetValue(fish, G<float>(FFishTime, null) + 5f);
-            ZNetView nv = G<ZNetView>(FFishNview, fish);
+            FNextEscape.SetValue(fish, Get<float>(FFishTime, null) + 5f);
+            ZNetView nv = Get<ZNetView>(FFishNview, fish);
             if (nv != null && nv.IsValid() && nv.IsOwner())
             {
                 // The escape flag is written only by the fish's net view owner.
@@ -326,7 +326,7 @@ internal static class Fight
         if (surging && !st.WasSurging)
         {
             st.Surges++;
-            EffectList fx = G<EffectList>(FNibbleFx, ff);
+            EffectList fx = Get<EffectList>(FNibbleFx, ff);
             if (fx != null)
             {
                 fx.Create(ff.transform.position, Quaternion.identity, ff.transform);
@@ -351,7 +351,7 @@ internal static class Fight
         st.Phase = surging ? 1 : (Time.time < st.TiredUntil ? 2 : 0);
         if (surging && !st.WasSurgingShake)
         {
-            Shake(owner, WearRedMin);
+            Shake(owner, 1.2f);
             Sounds.Thrash(fish);
         }
         st.WasSurgingShake = surging;
@@ -372,7 +372,7 @@ internal static class Fight
             {
                 // Setting the next escape to the fish's own clock makes the game start the surge;
                 // the surge itself is detected on a later step through IsEscaping.
-                FNextEscape.SetValue(fish, G<float>(FFishTime, null));
+                FNextEscape.SetValue(fish, Get<float>(FFishTime, null));
                 length = 3f;
                 Plugin.Detail("[fight] move: surge");
             }
@@ -383,9 +383,9 @@ internal static class Fight
                     : UnityEngine.Random.Range(1.5f, 2.5f);
                 st.ActUntil = Time.time + length;
                 st.NextJolt = Time.time;
-                Shake(owner, st.Act == 3 ? LossTiredFree : SurgeReaction);
+                Shake(owner, st.Act == 3 ? 0.8f : 0.5f);
                 Sounds.Thrash(fish);
-                EffectList fx = G<EffectList>(FNibbleFx, ff);
+                EffectList fx = Get<EffectList>(FNibbleFx, ff);
                 if (fx != null)
                 {
                     fx.Create(ff.transform.position, Quaternion.identity, ff.transform);
@@ -414,7 +414,7 @@ internal static class Fight
         st.Reeling = reeling;
         // Stronger fish drift harder: +25% per quality level above 1, ×0.8 for basic-bait fish,
         // and down to ×0.7 at full skill. A level-3 uncommon fish at skill 0 gives 1.5.
-        float driftScale = (1f + TiredFloor * (st.Quality - 1)) * (st.Common ? LossTiredFree : 1f)
+        float driftScale = (1f + 0.25f * (st.Quality - 1)) * (st.Common ? 0.8f : 1f)
             * Mathf.Lerp(1f, 0.7f, skill);
         float rate;
         if (st.Phase == 3)
@@ -425,7 +425,7 @@ internal static class Fight
                 st.NextJolt = Time.time + UnityEngine.Random.Range(0.18f, 0.3f);
                 // Each jolt adds 0.06 to 0.16 tension, scaled up 1.6× while reeling into the shake
                 // and down to 0.6× otherwise.
-                st.Tension += UnityEngine.Random.Range(0.06f, 0.16f) * (reeling ? 1.6f : OverPerTier) * driftScale;
+                st.Tension += UnityEngine.Random.Range(0.06f, 0.16f) * (reeling ? 1.6f : 0.6f) * driftScale;
                 Shake(owner, 0.45f);
                 Sounds.Thrash(fish, 0.4f);
             }
@@ -436,7 +436,7 @@ internal static class Fight
         }
         else if (reeling && st.Phase == 2 && st.Tension < TiredFloor)
         {
-            rate = OverPerTier;
+            rate = 0.6f;
         }
         else if (reeling)
         {
@@ -448,7 +448,7 @@ internal static class Fight
             // tension more slowly and keeps the line tight. Skill speeds up every loss by up to
             // 30%.
             rate = -(st.Phase == 1 ? LossSurgeFree / driftScale : st.Phase == 2 ? LossTiredFree : LossCalmFree)
-                * (1f + GainCalmReel * skill);
+                * (1f + 0.3f * skill);
         }
         // Clamp after adding rate × dt, so a 50 Hz step at -0.9/s takes off 0.018 and a long frame
         // can never push tension outside 0..1.
@@ -470,7 +470,7 @@ internal static class Fight
         }
         else
         {
-            st.OverTime = Mathf.Max(0f, st.OverTime - dt * TiredReelBoost);
+            st.OverTime = Mathf.Max(0f, st.OverTime - dt * 2f);
         }
         // Slack is only counted from 1.5 s after a surge ends. While the fish rushes it counts
         // 1.5× as fast even when reeling, so 4 s of low tension loses the fish after about 2.7 s
@@ -487,12 +487,12 @@ internal static class Fight
         float flat = Flat(owner, fish.transform.position);
         bool driving = st.Tension >= GreenFrom;
         float baseTime = st.Common ? CatchSecondsCommon : CatchSeconds;
-        float fishNeed = baseTime * (1f + TiredFloor * (st.Quality - 1)) * Parts.FishNeed(st.Tier);
+        float fishNeed = baseTime * (1f + 0.25f * (st.Quality - 1)) * Parts.FishNeed(st.Tier);
         float over = 1f + OverPerTier * Mathf.Max(0, st.Tier - st.RodTier);
         // Progress per second. With reel and FishNeed both 1, skill 0 and no tier gap, a level-1
         // basic-bait fish needs 7 s of calm driving reeling. Each tier above the rod adds 0.6 to
         // the divisor, so a tier-4 fish on a tier-2 rod takes 2.2× as long.
-        float release = (1f + GainCalmReel * skill) * st.Reel / fishNeed / over;
+        float release = (1f + 0.3f * skill) * st.Reel / fishNeed / over;
         if (reeling && driving && st.Phase != 1)
         {
             st.Progress += release * (st.Phase == 2 ? 1.8f :
@@ -536,12 +536,12 @@ internal static class Fight
         // where the line wants it and not closing in. Closing by less than 0.3 m/s counts as not
         // closing.
         bool tight = reeling && driving && st.Phase != 1 && st.Phase != 4 && flat > target + 1.5f
-            && flat > st.LastNow - 0.3f * dt;
-        st.LastNow = flat;
+            && flat > st.LastFlat - 0.3f * dt;
+        st.LastFlat = flat;
         // Snag time builds 1 s per second and drains 2 s per second, so only a steady snag of over
         // 1.2 s starts freeing.
-        st.SnagTime = tight ? st.SnagTime + dt : Mathf.Max(0f, st.SnagTime - dt * TiredReelBoost);
-        if (!st.Freeing && st.SnagTime > WearRedMin)
+        st.SnagTime = tight ? st.SnagTime + dt : Mathf.Max(0f, st.SnagTime - dt * 2f);
+        if (!st.Freeing && st.SnagTime > 1.2f)
         {
             StartFreeing(st, fish, flat, target);
         }
@@ -549,7 +549,7 @@ internal static class Fight
         {
             // While freeing, tension is capped at 0.6 and the time at full tension is zeroed, so
             // pulling a snagged fish through cannot wear the line at the top rate.
-            st.Tension = Mathf.Min(st.Tension, OverPerTier);
+            st.Tension = Mathf.Min(st.Tension, 0.6f);
             st.OverTime = 0f;
             // Freeing ends once the fish is within 0.3 m of the target, or in its last 2.5 s if
             // the way is clear, or when the 4 s run out.
@@ -562,7 +562,7 @@ internal static class Fight
         if (reeling)
         {
             // About one skill raise per second of reeling, scaled by the game's hooked multiplier.
-            st.SkillTimer += dt * G<float>(FSkillHookedMul, ff);
+            st.SkillTimer += dt * Get<float>(FSkillHookedMul, ff);
             if (st.SkillTimer > 1f)
             {
                 st.SkillTimer = 0f;
@@ -598,7 +598,7 @@ internal static class Fight
         {
             // In the red band wear rises from 1.2 to 4.5 per second; at tension 0.875 it is 1.2 +
             // 3.3 × 0.5 = 2.85 before Difficulty scales it.
-            drainPerSec = WearRedMin + WearSurge * Mathf.InverseLerp(RedFrom, 1f, st.Tension);
+            drainPerSec = WearRedMin + (WearRedMax - WearRedMin) * Mathf.InverseLerp(RedFrom, 1f, st.Tension);
         }
         if (drainPerSec > 0f)
         {
@@ -614,13 +614,12 @@ internal static class Fight
             }
         }
         LineColor(ff, st);
-        // CatchSeconds (10) serves here as the wear at which the line breaks, matching the "/10"
-        // in the log.
-        if (st.Wear >= CatchSeconds)
+        // The line breaks at wear 10, the "/10" in the log.
+        if (st.Wear >= 10f)
         {
             Snap(ff, nv, st, fish, "worn through");
         }
-        else if (st.Line > G<float>(FMaxDistance, ff))
+        else if (st.Line > Get<float>(FMaxDistance, ff))
         {
             Snap(ff, nv, st, fish, "no line left");
         }
@@ -646,9 +645,9 @@ internal static class Fight
         }
         // Shakes reach only the local player.
         strength *= ShakeBoost;
-        GameCamera.instance.AddShake(owner.transform.position, CatchSeconds, strength, false);
+        GameCamera.instance.AddShake(owner.transform.position, 10f, strength, false);
         Tremble.Kick(strength);
-        ShakeUntil = Time.time + TiredFloor;
+        ShakeUntil = Time.time + 0.25f;
     }
 
     internal static float ShakeUntil;
@@ -694,7 +693,7 @@ internal static class Fight
         {
             st.LastWater = p;
         }
-        Rigidbody body = G<Rigidbody>(FFishBody, fish);
+        Rigidbody body = Get<Rigidbody>(FFishBody, fish);
         if (body != null && flat > 0.01f)
         {
             Vector3 dir = d / flat;
@@ -709,7 +708,7 @@ internal static class Fight
                     Vector3 probe = new Vector3(o.x + dir.x * r, p.y, o.z + dir.z * r);
                     if (PointDepth(fish, probe) >= shallow)
                     {
-                        Utils.Pull(body, probe, 0.5f, 3f, OverPerTier, 1f, true);
+                        Utils.Pull(body, probe, 0.5f, 3f, 0.6f, 1f, true);
                         break;
                     }
                 }
@@ -730,16 +729,16 @@ internal static class Fight
                 Utils.Pull(body, goal, 0.2f, reel * 1.4f + 1f, 0.6f, 1f, true);
             }
         }
-        Rigidbody floatBody = G<Rigidbody>(FBody, ff);
-        Utils.Pull(floatBody, fish.transform.position, ShakeEvery, G<float>(FMoveForce, ff), 1f, 0.3f);
+        Rigidbody floatBody = Get<Rigidbody>(FBody, ff);
+        Utils.Pull(floatBody, fish.transform.position, 0.2f, Get<float>(FMoveForce, ff), 1f, 0.3f);
         float stretch = Vector3.Distance(rodTop.position, ff.transform.position);
         FLineLength.SetValue(ff, Mathf.Max(stretch, 0.5f));
         // The line never shows slack while reeling, and shows none above tension 0.625.
         float slack = st.Reeling ? 0f : 1f - Mathf.Clamp01(st.Tension * 1.6f);
-        LineConnect? rodLine = G<LineConnect>(FRodLine, ff);
+        LineConnect? rodLine = Get<LineConnect>(FRodLine, ff);
         if (rodLine != null)
         {
-            rodLine.SetSlack(slack * G<float>(FMaxSlack, ff));
+            rodLine.SetSlack(slack * Get<float>(FMaxSlack, ff));
         }
     }
 
@@ -755,7 +754,7 @@ internal static class Fight
     {
         // What the fish asks grows 20% per tier above 1 and 30% per quality level above 1. Tier 3,
         // level 2 gives 0.75 × 1.4 × 1.3 = 1.365.
-        float need = RedFrom * (1f + 0.2f * (Mathf.Max(1, st.Tier) - 1))
+        float need = 0.75f * (1f + 0.2f * (Mathf.Max(1, st.Tier) - 1))
             * (1f + 0.3f * (st.Quality - 1));
         float line = st.RodStrength * (1f + 0.5f * skill);
         // The result multiplies the wear rate. With that need, a rod strength of 1 and skill 0,
@@ -778,8 +777,8 @@ internal static class Fight
     /// </summary>
     private static void LineColor(FishingFloat ff, FightState st)
     {
-        LineConnect? line = G<LineConnect>(FRodLine, ff);
-        LineRenderer? r = line != null ? G<LineRenderer>(FLineRenderer, line) : null;
+        LineConnect? line = Get<LineConnect>(FRodLine, ff);
+        LineRenderer? r = line != null ? Get<LineRenderer>(FLineRenderer, line) : null;
         if (r == null)
         {
             return;
@@ -793,8 +792,8 @@ internal static class Fight
             Plugin.Detail($"[line] rod line {r.name}: shader {(shared != null && shared.shader != null ? shared.shader.name : "none")}, " +
                 $"colours {r.startColor} -> {r.endColor}, tint props:{Props(shared)}");
         }
-        // CatchSeconds is reused as the wear limit, giving a wear fraction from 0 to 1.
-        float wornColour = Mathf.Clamp01(st.Wear / CatchSeconds);
+        // The wear as a fraction of the 10 at which the line breaks.
+        float wornColour = Mathf.Clamp01(st.Wear / 10f);
         // Tint first: toward yellow over the first three tenths of the wear, then toward red
         // until seven tenths.
         Color a = wornColour < 0.3f ? Color.Lerp(st.LineColorA, Yellow, wornColour / 0.3f)
@@ -848,7 +847,7 @@ internal static class Fight
         {
             m.EnableKeyword("_EMISSION");
             m.globalIlluminationFlags = MaterialGlobalIlluminationFlags.None;
-            m.SetColor("_EmissionColor", (a * pulse));
+            m.SetColor("_EmissionColor", a * pulse);
         }
         // The shader is swapped only once, and only when none of the tint properties exist.
         if (!propTinted && !st.LineShaderSwapped)
@@ -858,7 +857,7 @@ internal static class Fight
             {
                 m.shader = plain;
                 st.LineShaderSwapped = true;
-                Plugin.Detail($"[line] no tint on the rod line's shader: drawn with Sprites/Default");
+                Plugin.Detail("[line] no tint on the rod line's shader: drawn with Sprites/Default");
             }
         }
     }
@@ -869,8 +868,8 @@ internal static class Fight
     /// </summary>
     private static void LineBack(FightState st)
     {
-        LineConnect? line = G<LineConnect>(FRodLine, st.GetComponent<FishingFloat>());
-        LineRenderer? r = line != null ? G<LineRenderer>(FLineRenderer, line) : null;
+        LineConnect? line = Get<LineConnect>(FRodLine, st.GetComponent<FishingFloat>());
+        LineRenderer? r = line != null ? Get<LineRenderer>(FLineRenderer, line) : null;
         if (r == null)
         {
             return;
@@ -912,9 +911,9 @@ internal static class Fight
     /// Makes a snagged fish kinematic so it can be moved straight in past whatever holds it, for
     /// up to four seconds.
     /// </summary>
-    private static void StartFreeing(FightState st, Fish fish, float now, float target)
+    private static void StartFreeing(FightState st, Fish fish, float flat, float target)
     {
-        Rigidbody body = G<Rigidbody>(FFishBody, fish);
+        Rigidbody body = Get<Rigidbody>(FFishBody, fish);
         st.Freeing = true;
         st.FreeUntil = Time.time + 4f;
         if (body != null)
@@ -923,10 +922,10 @@ internal static class Fight
             body.linearVelocity = Vector3.zero;
             body.isKinematic = true;
         }
-        Plugin.Detail($"[fight] snagged at {now:0.0} m (the bar wants it at {target:0.0} m): pulling it through");
+        Plugin.Detail($"[fight] snagged at {flat:0.0} m (the bar wants it at {target:0.0} m): pulling it through");
     }
 
-    private static void StopFreeing(FightState st, Fish fish, float now)
+    private static void StopFreeing(FightState st, Fish fish, float flat)
     {
         if (!st.Freeing)
         {
@@ -936,13 +935,13 @@ internal static class Fight
         st.SnagTime = 0f;
         if (fish != null)
         {
-            Rigidbody body = G<Rigidbody>(FFishBody, fish);
+            Rigidbody body = Get<Rigidbody>(FFishBody, fish);
             if (body != null)
             {
                 body.isKinematic = st.FreeWasKinematic;
             }
         }
-        Plugin.Detail($"[fight] free again at {now:0.0} m");
+        Plugin.Detail($"[fight] free again at {flat:0.0} m");
     }
 
     private static readonly int SolidMask = LayerMask.GetMask(
@@ -986,7 +985,7 @@ internal static class Fight
         st.HangRot = fish.transform.rotation;
         st.Tension = 0.5f;
         st.OverTime = st.SlackTime = 0f;
-        Rigidbody body = G<Rigidbody>(FFishBody, fish);
+        Rigidbody body = Get<Rigidbody>(FFishBody, fish);
         if (body != null)
         {
             st.WasKinematic = body.isKinematic;
@@ -1035,7 +1034,7 @@ internal static class Fight
 
         // Only 35% of the way to the goal rotation each step, which smooths the swing.
         goalRot = Quaternion.Slerp(fish.transform.rotation, goalRot, 0.35f);
-        Rigidbody body = G<Rigidbody>(FFishBody, fish);
+        Rigidbody body = Get<Rigidbody>(FFishBody, fish);
         if (body != null)
         {
             body.MovePosition(goal);
@@ -1050,12 +1049,12 @@ internal static class Fight
         // The float sits 0.25 m ahead of the fish along its facing, so the rod line ends at the
         // fish.
         ff.transform.position = goal + goalRot * (Vector3.forward * 0.25f);
-        Rigidbody floatBody = G<Rigidbody>(FBody, ff);
+        Rigidbody floatBody = Get<Rigidbody>(FBody, ff);
         if (floatBody != null)
         {
             floatBody.linearVelocity = Vector3.zero;
         }
-        LineConnect? rodLine = G<LineConnect>(FRodLine, ff);
+        LineConnect? rodLine = Get<LineConnect>(FRodLine, ff);
         if (rodLine != null)
         {
             rodLine.SetSlack(0f);
@@ -1087,7 +1086,7 @@ internal static class Fight
         }
         FightState st = Shown!;
         FishingFloat? ff = st.GetComponent<FishingFloat>();
-        ZNetView? nv = ff != null ? G<ZNetView>(FNview, ff) : null;
+        ZNetView? nv = ff != null ? Get<ZNetView>(FNview, ff) : null;
         Character? owner = ff != null ? GetOwner(ff) : null;
         if (ff == null || nv == null || owner == null)
         {
@@ -1186,7 +1185,7 @@ internal static class Fight
     private static void Keep(FishingFloat ff, ZNetView nv, FightState st, Fish fish, Character owner)
     {
         Plugin.Detail($"[hang] kept {fish.name} level {st.Quality} after {Time.time - st.Started:0.0} s");
-        Rigidbody body = G<Rigidbody>(FFishBody, fish);
+        Rigidbody body = Get<Rigidbody>(FFishBody, fish);
         if (body != null)
         {
             body.isKinematic = st.WasKinematic;
@@ -1214,7 +1213,7 @@ internal static class Fight
     {
         Plugin.Detail($"[hang] {fish.name}: {(released ? "you let it go" : "it thrashed off the hook")}, " +
             $"back to the water at {st.LastWater:F1}");
-        Rigidbody body = G<Rigidbody>(FFishBody, fish);
+        Rigidbody body = Get<Rigidbody>(FFishBody, fish);
         if (body != null)
         {
             body.isKinematic = st.WasKinematic;
@@ -1258,7 +1257,7 @@ internal static class Fight
             Sounds.Crack();
             Journal.Escaped(Player.m_localPlayer, fish);
         }
-        EffectList? sfx = G<EffectList>(FBreakFx, ff);
+        EffectList? sfx = Get<EffectList>(FBreakFx, ff);
         End(st, fish);
         nv.Destroy();
         if (sfx != null)

@@ -1,9 +1,4 @@
-using System;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using UnityObject = UnityEngine.Object;
 
 namespace Tidekeeper
 {
@@ -22,7 +17,7 @@ namespace Tidekeeper
         public float Line;          // fish→us distance, m
         public float Tension;       // 0..1
         public float OverTime, SlackTime;
-        public int Phase;           // 0 waiting, 1 on, 2 running, 3 coming in, 4 surging, 5 played out
+        public int Phase;           // 0 calm, 1 surge, 2 tired, 3 head shake, 4 rush
         public int Act;
         public float ActUntil, NextAct, NextJolt;
         public float TiredUntil;
@@ -63,7 +58,7 @@ namespace Tidekeeper
         public bool Freeing;        // working the fish free
         public float FreeUntil;
         public bool FreeWasKinematic;   // what the fish's body was before we switched it off; put back afterwards
-        public float LastNow;
+        public float LastFlat;
         public Vector3 LastWater;
         public bool Hanging;
         public float HangStart;

@@ -47,13 +47,13 @@ internal static class Sounds
             {
                 // Phase 0 or any unlisted phase falls to the default 10 clicks per second. A rate
                 // of 0 stays silent.
-                if (fight.Phase == 1)      { rate = 5f; pitch = 0.75f; vol = 0.55f; } // breather
-                else if (fight.Phase == 2) { rate = 14f; pitch = 1.05f; }            // plunge
-                else if (fight.Phase == 4) { rate = 17f; pitch = 1.1f; }             // tested to breaking
-                else if (fight.Phase == 3) { rate = 7f; pitch = 0.9f; }              // wears it out
+                if (fight.Phase == 1)      { rate = 5f; pitch = 0.75f; vol = 0.55f; } // surge
+                else if (fight.Phase == 2) { rate = 14f; pitch = 1.05f; }            // tired
+                else if (fight.Phase == 4) { rate = 17f; pitch = 1.1f; }             // rush
+                else if (fight.Phase == 3) { rate = 7f; pitch = 0.9f; }              // head shake
                 else                       { rate = 10f; }
             }
-            else if (fight.Phase == 1)     { rate = 24f; pitch = 1.45f; vol = 0.35f; } // strike: the line goes taut
+            else if (fight.Phase == 1)     { rate = 24f; pitch = 1.45f; vol = 0.35f; } // surge: the line runs out
         }
         // Blocking with the float out and no fight yet: the reel still answers.
         else if (!Fight.Active && p.IsBlocking() && Reeling(p)) { rate = 9f; pitch = 1.1f; vol = 0.4f; }
@@ -75,7 +75,7 @@ internal static class Sounds
         }
     }
 
-    static UnityEngine.Vector3 AtWater(UnityEngine.Vector3 pos)
+    static Vector3 AtWater(Vector3 pos)
     {
         float w = CastTweaks.LiquidLevel(pos, 1f, LiquidType.Water);
         // The position is moved onto the water surface only when the surface is above 1.5 m below
@@ -240,7 +240,7 @@ internal static class Sounds
         int samples = rate * 6 / 10;              // .6 s
         var d = new float[samples];
         var rnd = new System.Random(3);
-        float wash = 0f;
+        float phase = 0f;
         for (int i = 0; i < samples; i++)
         {
             float t = (float)i / rate;
@@ -248,11 +248,11 @@ internal static class Sounds
             float body = Mathf.Sin(Mathf.PI * 2f * 90f * t) * Mathf.Exp(-t / 0.05f) * 0.6f;  // the thump
             // The tone falls from 1080 Hz toward 180 Hz, about 262 Hz at 0.6 s. Phase is summed
             // per sample so the sweep has no jumps.
-            float drive = 900f * Mathf.Exp(-t * 4) + 180f;
-            wash += 2f * Mathf.PI * drive / rate;
-            float sus = Mathf.Sin(wash) * Mathf.Exp(-t / 0.18f) * 0.35f;
+            float freq = 900f * Mathf.Exp(-t * 4) + 180f;
+            phase += 2f * Mathf.PI * freq / rate;
+            float tone = Mathf.Sin(phase) * Mathf.Exp(-t / 0.18f) * 0.35f;
             // Clamped first, then scaled to 0.95 for a little headroom.
-            d[i] = Mathf.Clamp(air + body + sus, -1f, 1f) * 0.95f;
+            d[i] = Mathf.Clamp(air + body + tone, -1f, 1f) * 0.95f;
         }
         _crack = AudioClip.Create("Tidekeeper_Crack", samples, 1, rate, false);
         _crack.SetData(d, 0);
