@@ -72,10 +72,10 @@ namespace Tidekeeper
             }
             // The bar is 440 wide and centred, at 62% of the screen height.
             var r = new Rect((sw - 440f) / 2f, sh * 0.62f, 440f, 20f);
-            if (Time.time < Fight.ShakeUntil) { r.x += UnityEngine.Random.Range(-4f, 4f); r.y += UnityEngine.Random.Range(-3f, 3f); }
+            if (Time.time < Fight.ShakeUntil) { r.x += Random.Range(-4f, 4f); r.y += Random.Range(-3f, 3f); }
             GUI.DrawTexture(new Rect(r.x - 4f, r.y - 4f, r.width + 8f, r.height + 8f), _bg);
             // On the 440 bar, slack is 0-66, the green zone is 66-330 and the red zone is 330-440.
-            const float zoneStart = 0.15f, zoneEnd = 0.75f;
+            const float zoneStart = Fight.GreenFrom, zoneEnd = Fight.RedFrom;
             GUI.DrawTexture(new Rect(r.x + r.width * zoneStart, r.y, r.width * (zoneEnd - zoneStart), r.height), _zoneGreen);
             GUI.DrawTexture(new Rect(r.x + r.width * zoneEnd, r.y, r.width * (1f - zoneEnd), r.height), _zoneRed);
             // Clamped so the fill never passes the bar's end. Only a clamped 1 picks the full-red
@@ -85,8 +85,8 @@ namespace Tidekeeper
             GUI.DrawTexture(new Rect(r.x, r.y + 4f, r.width * ten, r.height - 8f), col);
             // The 4-wide needle is centred on the end of the fill.
             GUI.DrawTexture(new Rect(r.x + r.width * ten - 2f, r.y - 3f, 4f, r.height + 6f), _needle);
-            // The first matching case wins, so over-tension outranks snags, and phase prompts
-            // outrank the zone hints.
+            // The first matching case wins, so over-tension outranks snags, and the head shake,
+            // rush and surge prompts outrank the zone hints.
             string msg; Color mc = Gold;
             if (st.OverTime > 0f) { msg = "Ease off!"; mc = new Color(1f, 0.3f, 0.2f); }
             else if (st.Freeing || st.SnagTime > 0.6f) { msg = "Snagged! Keep reeling to pull it free"; mc = new Color(1f, 0.75f, 0.35f); }
@@ -137,15 +137,15 @@ namespace Tidekeeper
             Choice(new Rect(box.x + 10f, box.y + 18f, half - 14f, 28f), Localization.instance.Localize("$KEY_Use"), "Keep it");
             Choice(new Rect(box.x + half + 4f, box.y + 18f, half - 14f, 28f), Localization.instance.Localize("$KEY_Hide"), "Let it go");
             }
-            const float window = 15f;
+            const float window = Fight.HangSeconds;
             // The bar drains from full to empty over 15 s and stays empty after that. At 12 s it
             // is 1 - 12/15 = 0.2, so a fifth of its width.
-            float time = Mathf.Clamp01(1f - (Time.time - st.HangStart) / window);
+            float left = Mathf.Clamp01(1f - (Time.time - st.HangStart) / window);
             // The bar turns orange once 8 s have passed.
-            bool wriggling = Time.time - st.HangStart > 8f;
+            bool wriggling = Time.time - st.HangStart > Fight.ThrashAfter;
             var bar = new Rect(panel.x + pad, panel.y + 168f, w - 2f * pad, 8f);
             GUI.DrawTexture(bar, _panel);
-            GUI.DrawTexture(new Rect(bar.x, bar.y, bar.width * time, bar.height), wriggling ? _warn : _ok);
+            GUI.DrawTexture(new Rect(bar.x, bar.y, bar.width * left, bar.height), wriggling ? _warn : _ok);
             GUI.Label(new Rect(panel.x, panel.y + 178f, w, 18f), wriggling ? "It's wriggling off the hook!" : "Decide before it wriggles free", _hint);
         }
 
@@ -177,12 +177,12 @@ namespace Tidekeeper
             {
                 pop = 1f;
             }
-            // bb ramps from 0 to 1 between 0.3 s and 0.9 s, so breathing and tilt ease in from
+            // easeIn ramps from 0 to 1 between 0.3 s and 0.9 s, so breathing and tilt ease in from
             // zero.
-            float bb = Mathf.SmoothStep(0f, 1f, (t - 0.3f) / 0.6f);  // breathing after the pop
-            float breathe = 1f + 0.045f * Mathf.Sin(t * 3.1f) * bb;
+            float easeIn = Mathf.SmoothStep(0f, 1f, (t - 0.3f) / 0.6f);  // breathing after the pop
+            float breathe = 1f + 0.045f * Mathf.Sin(t * 3.1f) * easeIn;
             // The two summed sines give at most about ±5.7 degrees.
-            float tilt = (4.5f * Mathf.Sin(t * 2.3f) + 1.2f * Mathf.Sin(t * 5.7f + 1f)) * bb;
+            float tilt = (4.5f * Mathf.Sin(t * 2.3f) + 1.2f * Mathf.Sin(t * 5.7f + 1f)) * easeIn;
             var oldCol = GUI.color; var oldGui = GUI.matrix;  // both restored around the scaled pass
             var piv = new Vector2(sw / 2f, sh * 0.2f);
             // The pivot helpers multiply onto the existing GUI.matrix, so the pivot must be given

@@ -234,7 +234,7 @@ namespace Tidekeeper
                 attack.m_drawDurationMin = 2.5f;
             }
             s.m_attack = attack;
-            // This runs after the max is set, so a fresh rod starts at full wear.
+            // This runs after the max is set, so a fresh rod starts at full durability.
             drop.m_itemData.m_durability = s.m_maxDurability;
             Weather(p);
             Sprite icon = vanilla.m_icons != null && vanilla.m_icons.Length > 0 ? WornIcon(vanilla.m_icons[0]) : null;

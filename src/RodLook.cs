@@ -161,7 +161,7 @@ namespace Tidekeeper
         {
             // Tier 3 gives index 0, tier 4 gives 1 and tier 5 gives 2. Lower tiers share index 0,
             // and higher ones are clamped to the last metal colour.
-            return Mathf.Clamp(tier - 3, 0, Parts.MetalColor.Length - 1);
+            return Mathf.Clamp(tier - Parts.FirstTier, 0, Parts.MetalColor.Length - 1);
         }
 
         // The piece a triangle belongs to; grip triangles outside the handle are the shaft (5).
@@ -932,7 +932,7 @@ namespace Tidekeeper
                         {
                             json.Append(",");
                         }
-                        json.Append(F(vertex.x)).Append(",").Append(F(vertex.y)).Append(",").Append(F(vertex.z));
+                        json.Append(Num(vertex.x)).Append(",").Append(Num(vertex.y)).Append(",").Append(Num(vertex.z));
                     }
                     json.Append("],\"uv\":[");
                     for (int i = 0; i < uv.Length; i++)
@@ -941,7 +941,7 @@ namespace Tidekeeper
                         {
                             json.Append(",");
                         }
-                        json.Append(F(uv[i].x)).Append(",").Append(F(uv[i].y));
+                        json.Append(Num(uv[i].x)).Append(",").Append(Num(uv[i].y));
                     }
                     json.Append("],\"t\":[");
                     for (int i = 0; i < triangles.Length; i++)
@@ -1046,7 +1046,7 @@ namespace Tidekeeper
             return "data:image/png;base64," + Convert.ToBase64String(png);
         }
 
-        private static string F(float v)
+        private static string Num(float v)
         {
             // Invariant culture keeps a dot as the decimal separator in the JSON on any locale,
             // with at most five decimals.

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Text;
 using HarmonyLib;
@@ -155,7 +154,7 @@ namespace Tidekeeper
             go.transform.localScale = size;
             go.transform.localEulerAngles = euler;
             var col = go.GetComponent<Collider>();
-            // The part is removed at once rather than at the end of the frame, so a template
+            // The collider is removed at once rather than at the end of the frame, so a template
             // copied right away never carries it. Only the base and post stay solid.
             if (col != null && !keepCollider) DestroyImmediate(col);
         }

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -202,7 +201,7 @@ namespace Tidekeeper
                 {
                     // d is 0 at the centre and 1 at the edge of the disc.
                     float d = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(16f, 16f)) / 16f;
-                    // Fully lit out to d = 0.67, then fading: d = 0.9 gives 0.3 × 0.3 = 0.09, and
+                    // Fully lit out to d = 0.2, then fading: d = 0.9 gives 0.3 × 0.3 = 0.09, and
                     // d ≥ 1 gives 0.
                     float lit = Mathf.Clamp01((1f - d) * 3f) * Mathf.Clamp01(1.2f - d);
                     _dot.SetPixel(x, y, new Color(1f, 1f, 1f, lit));

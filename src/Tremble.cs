@@ -15,10 +15,10 @@ internal static class Tremble
 {
     static bool Digging(Character c)
     {
-        // Only the local player, and only at tension 0.6 or more or during the strike phase.
+        // Only the local player, and only at tension 0.6 or more or during a surge.
         return c == Player.m_localPlayer
             && Fight.Active && !Fight.Shown.Hanging
-            // Only while the reel is working against a taut line or a strike.
+            // Only while the reel is working against a taut line or a surge.
             && Fight.Shown.Reeling && (Fight.Shown.Tension >= 0.6f || Fight.Shown.Phase == 1);
     }
 
