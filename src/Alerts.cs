@@ -62,7 +62,7 @@ namespace Tidekeeper
                 float d = Vector3.Distance(f.transform.position, ff.transform.position);
                 // The ten-metre journal radius does not depend on the float's range, so a fish can
                 // be noted without being counted, or counted without being noted.
-                if (d <= 10f) Journal.Seen(p, f);
+                if (d <= Journal.SeenRange) Journal.Seen(p, f);
                 if (d > range) continue;
                 near++;
                 // An empty published list means none was written, so the float's own single bait

@@ -130,7 +130,7 @@ namespace Tidekeeper {
       if (!Sizes.TryGetValue(Id(st.Fish), out float[] sz)) sz = new[] { 30f, 90f, 8f };
       float r   = Random.value;
       // Quality 1 gives a window of t from 0 to 0.6 and quality 5 gives 0.4 to 1.0. For Fish2,
-      // quality 5 therefore lands between 88 and 120 cm.
+      // quality 5 therefore lands between 72 and 120 cm.
       float q   = Mathf.Clamp01((st.Quality - 1) / 4f);
       float t   = Mathf.Clamp01(Mathf.Lerp(0.4f * q, 0.6f + 0.4f * q, r));
       st.LenCm  = Mathf.Lerp(sz[0], sz[1], t);

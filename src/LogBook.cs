@@ -369,9 +369,9 @@ namespace Tidekeeper
 
             // portrait in a slot, at the page's own scale
             GUILayout.BeginHorizontal();
-            Rect page = GUILayoutUtility.GetRect(96f, 96f, GUILayout.Width(96f), GUILayout.Height(96f));
-            Skin.Slot(page);
-            DrawSprite(new Rect(page.x + 6f, page.y + 6f, 84f, 84f), e.Icon, !k.Seen);
+            Rect portrait = GUILayoutUtility.GetRect(96f, 96f, GUILayout.Width(96f), GUILayout.Height(96f));
+            Skin.Slot(portrait);
+            DrawSprite(new Rect(portrait.x + 6f, portrait.y + 6f, 84f, 84f), e.Icon, !k.Seen);
             GUILayout.Space(10f);
             GUILayout.BeginVertical();
             GUILayout.Label(k.Seen ? e.Name : "???", _title);

@@ -234,8 +234,8 @@ internal static class LogWheel
     private static Sprite ItemIcon(string prefab)
     {
         GameObject pf = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-        ItemDrop i = pf != null ? pf.GetComponent<ItemDrop>() : null;
-        var icons = i != null ? i.m_itemData.m_shared.m_icons : null;
+        ItemDrop drop = pf != null ? pf.GetComponent<ItemDrop>() : null;
+        var icons = drop != null ? drop.m_itemData.m_shared.m_icons : null;
         return icons != null && icons.Length > 0 ? icons[0] : null;
     }
 

@@ -317,8 +317,8 @@ namespace Tidekeeper
 			// m_namedPrefabs is private. It maps stable name hashes to prefabs, so the parts must
 			// go in there as well to be found by name or hash. If the field is missing, only
 			// m_prefabs gets them.
-			var mi = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
-			var named = mi != null ? mi.GetValue(__instance) as Dictionary<int, GameObject> : null;
+			var field = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
+			var named = field != null ? field.GetValue(__instance) as Dictionary<int, GameObject> : null;
 			foreach (var g in Made.Values)
 			{
 				if (!__instance.m_prefabs.Contains(g)) __instance.m_prefabs.Add(g);
@@ -363,9 +363,9 @@ namespace Tidekeeper
 			foreach (var s in Slots)
 				for (int t = FirstTier; t <= LastTier; t++)
 				{
-					var drop = Prefab(s, t);
-					if (drop == null) continue;
-					var r = AddRecipe(db, drop.GetComponent<ItemDrop>(), s, t);
+					var prefab = Prefab(s, t);
+					if (prefab == null) continue;
+					var r = AddRecipe(db, prefab.GetComponent<ItemDrop>(), s, t);
 					if (r != null) PartRecipes.Add(new KeyValuePair<Recipe, int>(r, t));
 				}
 			// New or reused recipes come back disabled. Without this reset, Locks would see an

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Tidekeeper;
 
@@ -84,12 +83,10 @@ internal static class Pouch
             }
         }
 
-        ItemDrop.ItemData owner = bag;
-        Inventory self = inv;
         // Every change to the pockets writes the whole inventory back to the pouch item as base64
         // text. This is how the contents persist, and why a dropped cache entry can be rebuilt
         // from the item.
-        inv.m_onChanged = delegate { Save(owner, self); };
+        inv.m_onChanged = delegate { Save(bag, inv); };
         _inv[bag] = inv;
         // Once the table holds more than 16 entries it shrinks to at most two: this pouch and the
         // open one.
@@ -125,15 +122,15 @@ internal static class Pouch
     [HarmonyPostfix]
     private static void SceneAwake(ZNetScene __instance)
     {
-        var leather = Build(__instance.m_prefabs.Find(g => g != null && g.name == "LeatherScraps"));
-        if (leather == null) { Plugin.Log.LogWarning("Could not make the Bait Pouch: no leather scraps found."); return; }
-        if (!__instance.m_prefabs.Contains(leather)) __instance.m_prefabs.Add(leather);
+        var pouch = Build(__instance.m_prefabs.Find(g => g != null && g.name == "LeatherScraps"));
+        if (pouch == null) { Plugin.Log.LogWarning("Could not make the Bait Pouch: no leather scraps found."); return; }
+        if (!__instance.m_prefabs.Contains(pouch)) __instance.m_prefabs.Add(pouch);
 
-        var named = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
-        var m = named != null ? named.GetValue(__instance) as Dictionary<int, GameObject> : null;
+        var field = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
+        var named = field != null ? field.GetValue(__instance) as Dictionary<int, GameObject> : null;
         // The postfix runs after the scene has built its name table, so the new prefab is put into
         // that table directly as well as into the list.
-        if (m != null) m[PrefabName.GetStableHashCode()] = leather;
+        if (named != null) named[PrefabName.GetStableHashCode()] = pouch;
 
         Register(ObjectDB.instance);
     }
@@ -195,17 +192,17 @@ internal static class Pouch
         // An empty item list means the database is not filled yet, and the scraps could not be
         // found.
         if (db == null || db.m_items == null || db.m_items.Count == 0) return;
-        var leather = Build(db.m_items.Find(g => g != null && g.name == "LeatherScraps"));
-        if (leather == null) return;
+        var pouch = Build(db.m_items.Find(g => g != null && g.name == "LeatherScraps"));
+        if (pouch == null) return;
 
-        if (!db.m_items.Contains(leather))
+        if (!db.m_items.Contains(pouch))
         {
-            db.m_items.Add(leather);
+            db.m_items.Add(pouch);
             var m = AccessTools.Method(typeof(ObjectDB), "UpdateRegisters");
             // The registers are rebuilt only when the item was newly added.
             if (m != null) m.Invoke(db, null);
         }
-        AddRecipe(db, leather.GetComponent<ItemDrop>());
+        AddRecipe(db, pouch.GetComponent<ItemDrop>());
     }
 
     /// <summary>Its own recipe at the workbench.</summary>
@@ -429,8 +426,8 @@ internal static class Pouch
         string mark = Mark(_openBag);
         Player p = Player.m_localPlayer;
         var weapon = p != null ? p.GetCurrentWeapon() : null;
-        // 5 matches W when the width field cannot be read.
-        int width = WidthF != null ? (int)WidthF.GetValue(__instance) : 5;
+        // W when the width field cannot be read.
+        int width = WidthF != null ? (int)WidthF.GetValue(__instance) : W;
 
         foreach (var item in _openInv.GetAllItems())
         {
