@@ -13,15 +13,15 @@ namespace Tidekeeper
     internal static class Alerts
     {
         /// <summary>
-        /// Private game members are found by name. AccessTools.Field gives null when a field is
-        /// missing, and Takes then answers false.
+        /// Private game members are found by name. AccessTools.Field gives null when the m_baits field
+        /// is missing, and Takes then answers false.
         /// </summary>
         private static readonly FieldInfo FNview = AccessTools.Field(typeof(FishingFloat), "m_nview");
         private static readonly FieldInfo FRange = AccessTools.Field(typeof(FishingFloat), "m_range");
         private static readonly FieldInfo FBaits = AccessTools.Field(typeof(Fish), "m_baits");
         private static readonly System.Func<FishingFloat, string> GetBait = AccessTools.MethodDelegate<System.Func<FishingFloat, string>>(AccessTools.Method(typeof(FishingFloat), "GetBait"));
 
-        private static AudioClip _bell, _dull, _bubble;
+        private static AudioClip _plip, _dull, _bubble;
         private static AudioSource _src;
         private static Player _srcOwner;
 
@@ -93,10 +93,10 @@ namespace Tidekeeper
         // positional source is made on the float.
         private static AudioSource BubbleSource(FishingFloat ff)
         {
-            var tap = ff.GetComponent<AudioSource>();
+            var own = ff.GetComponent<AudioSource>();
             // A source with a clip set is taken as busy. One with no mixer group would skip the
             // game's volume settings.
-            if (tap != null && tap.clip == null && tap.outputAudioMixerGroup != null) return tap;
+            if (own != null && own.clip == null && own.outputAudioMixerGroup != null) return own;
             var go = new GameObject("Tidekeeper_Bubbles");
             // Parented to the float, so it moves and is removed with it.
             go.transform.SetParent(ff.transform, false);
@@ -141,7 +141,7 @@ namespace Tidekeeper
         // Do the fish take what this float carries?
         private static bool Takes(Fish f, string bait)
         {
-            var bl = FBaits != null ? FBaits.GetValue(f) as System.Collections.IList : null;
+            var bl = FBaits != null ? FBaits.GetValue(f) as IList : null;
             if (bl == null || string.IsNullOrEmpty(bait)) return false;
             // Matched on the bait prefab's name against the float's bait name.
             foreach (var o in bl) if (o is Fish.BaitSetting bs && bs.m_bait != null && bs.m_bait.name == bait) return true;
@@ -168,7 +168,7 @@ namespace Tidekeeper
         // A high glass plip with an instant rise and a quick fall: a fish taking your bait.
         private static AudioClip Plip()
         {
-            if (_bell != null) return _bell;
+            if (_plip != null) return _plip;
             const int rate = 44100;
             // 0.14 s is 6174 samples. Pitch falls from 820 Hz to 440 Hz over the first 80 ms, then
             // holds.
@@ -183,9 +183,9 @@ namespace Tidekeeper
                 float env = Mathf.Clamp01(t / 0.003f) * Mathf.Exp(-t / 0.035f);
                 d[i] = Mathf.Sin(phase) * env * 0.6f;
             }
-            _bell = AudioClip.Create("Tidekeeper_Plip", n, 1, rate, false);
-            _bell.SetData(d, 0);
-            return _bell;
+            _plip = AudioClip.Create("Tidekeeper_Plip", n, 1, rate, false);
+            _plip.SetData(d, 0);
+            return _plip;
         }
 
         private static AudioClip _first, _record;

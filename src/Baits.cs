@@ -105,18 +105,18 @@ namespace Tidekeeper
         // rod needs no equipped bait.
         private static System.Func<HotkeyBar, int, ItemDrop.ItemData> _cdevItemAt;
 
-        internal static void PatchCdev(HarmonyLib.Harmony h)
+        internal static void PatchCdev(Harmony h)
         {
-            var bar = HarmonyLib.AccessTools.TypeByName("CDEV.EquipmentSlots.HotbarAmmo");
-            var upd = bar != null ? HarmonyLib.AccessTools.Method(bar, "Update", new[] { typeof(HotkeyBar), typeof(Player) }) : null;
-            var at = bar != null ? HarmonyLib.AccessTools.Method(bar, "ItemAt") : null;
+            var bar = AccessTools.TypeByName("CDEV.EquipmentSlots.HotbarAmmo");
+            var upd = bar != null ? AccessTools.Method(bar, "Update", new[] { typeof(HotkeyBar), typeof(Player) }) : null;
+            var at = bar != null ? AccessTools.Method(bar, "ItemAt") : null;
             // Patched only when the type and both methods are found, so the game runs without CDEV
             // too.
             if (upd == null || at == null) return;
             _cdevItemAt = (System.Func<HotkeyBar, int, ItemDrop.ItemData>)System.Delegate.CreateDelegate(
                 typeof(System.Func<HotkeyBar, int, ItemDrop.ItemData>), at);
             // As a postfix, this hides the box after CDEV's own update has run.
-            h.Patch(upd, postfix: new HarmonyLib.HarmonyMethod(typeof(Baits), nameof(HideRodBox)));
+            h.Patch(upd, postfix: new HarmonyMethod(typeof(Baits), nameof(HideRodBox)));
             Plugin.Detail("[bait] CDEV.EquipmentSlots found: no bait icon above the fishing rod");
         }
 
@@ -132,7 +132,7 @@ namespace Tidekeeper
                 var el = list[i];
                 if (el == null) continue;
                 // The field is looked up from the first element's type and reused for the rest.
-                if (_fGo == null) _fGo = HarmonyLib.AccessTools.Field(el.GetType(), "m_go");
+                if (_fGo == null) _fGo = AccessTools.Field(el.GetType(), "m_go");
                 var go = _fGo != null ? _fGo.GetValue(el) as GameObject : null;
                 if (go == null) continue;
                 if (!Rod(_cdevItemAt(bar, i))) continue;
@@ -141,7 +141,7 @@ namespace Tidekeeper
             }
         }
 
-        // 1. A rod has ammo whenever a bait it takes is carried.
+        // A rod has ammo whenever a bait it takes is carried.
         [HarmonyPatch(typeof(Attack), nameof(Attack.HaveAmmo))]
         [HarmonyPrefix]
         private static bool Have(Humanoid character, ItemDrop.ItemData weapon, ref bool __result)
@@ -154,13 +154,13 @@ namespace Tidekeeper
             if (Rod(weapon) && Time.time >= _nextHaveLog)
             {
                 _nextHaveLog = Time.time + 1f;
-                var hp = character as Player;
-                var pouch = hp != null ? Pouch.Find(hp) : null;
+                var player = character as Player;
+                var pouch = player != null ? Pouch.Find(player) : null;
                 var inv = pouch != null ? Pouch.Of(pouch) : null;
                 Plugin.Detail("[bait] cast check: automatic " + Plugin.AutoBait.Value
                     + ", local player " + (character == Player.m_localPlayer)
                     + ", pouch " + (pouch != null ? (inv != null ? inv.GetAllItems().Count + " stack(s)" : "unreadable") : "none")
-                    + ", baits seen " + (hp != null ? All(hp).Count : -1)
+                    + ", baits seen " + (player != null ? All(player).Count : -1)
                     + ", worn " + (character.GetAmmoItem() != null ? character.GetAmmoItem().m_shared.m_name : "none"));
             }
             // Other characters and other weapons go through the game's own check.
@@ -192,7 +192,7 @@ namespace Tidekeeper
             if (all.Count > 0) __result = all[0];
         }
 
-        // 2. The cast uses nothing up. The worn bait, if carried, else the first bait found, is only
+        // The cast uses nothing up. The worn bait, if carried, else the first bait found, is only
         // named as the ammo. This prefix runs after the others.
         [HarmonyPatch(typeof(Attack), nameof(Attack.UseAmmo))]
         [HarmonyPrefix]
@@ -282,7 +282,7 @@ namespace Tidekeeper
             return false;
         }
 
-        // 3. A float carrying a list gets a bite when the fish takes any bait on it, each at that bait's
+        // A float carrying a list gets a bite when the fish takes any bait on it, each at that bait's
         // own chance. Without a list the game decides.
         [HarmonyPatch(typeof(Fish), nameof(Fish.TestBate))]
         [HarmonyPrefix]
@@ -296,22 +296,22 @@ namespace Tidekeeper
             __result = false;
             // Each listed bait the fish takes gets its own roll, and the first hit wins. Two at
             // 0.5 give a bite 1 − 0.5 × 0.5 = 75% of the time.
-            if (bl != null) foreach (var o in bl) { if (o is Fish.BaitSetting bs && bs.m_bait != null && OnList(list, bs.m_bait.name) && UnityEngine.Random.value < bs.m_chance) { __result = true; break; } }
+            if (bl != null) foreach (var o in bl) { if (o is Fish.BaitSetting bs && bs.m_bait != null && OnList(list, bs.m_bait.name) && Random.value < bs.m_chance) { __result = true; break; } }
             return false;
         }
 
-        // 4. A float carrying a list gives no bait back: none was taken on the cast.
+        // A float carrying a list gives no bait back: none was taken on the cast.
         [HarmonyPatch(typeof(FishingFloat), nameof(FishingFloat.ReturnBait))]
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static bool NoReturn(FishingFloat __instance)
         {
-            // Returning false skips the game's return. Priority 800 puts this among the first
+            // Returning false skips the game's return. Priority.First puts this among the first
             // prefixes.
             return string.IsNullOrEmpty(Carried(__instance));
         }
 
-        // 5. When a fish is hooked from a float carrying a list, one of that fish's own baits on the
+        // When a fish is hooked from a float carrying a list, one of that fish's own baits on the
         // list is used up, from the pouch first, then the bag.
         [HarmonyPatch(typeof(FishingFloat), nameof(FishingFloat.SetCatch))]
         [HarmonyPostfix]

@@ -1,6 +1,3 @@
-using System.CodeDom.Compiler;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Tidekeeper
@@ -66,7 +63,7 @@ namespace Tidekeeper
             const float BarW = 340f;
             var bar = new Rect((w2 - BarW) / 2f, h2 * 0.620f, BarW, 14f);
             GUI.DrawTexture(new Rect(bar.x - 3f, bar.y - 3f, BarW + 6f, 20f), _bg);
-            // The fill is clamped to 0..1 so it stays inside the 340-wide background.
+            // The fill is clamped to 0..1 so it stays inside the 340-wide bar.
             GUI.DrawTexture(new Rect(bar.x, bar.y, BarW * Mathf.Clamp01(t), 14f), _fill);
 
             // Quarter marks on the gauge.

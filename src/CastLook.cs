@@ -1,8 +1,6 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 

@@ -1,11 +1,7 @@
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using System;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Tidekeeper
 {
@@ -156,7 +152,7 @@ namespace Tidekeeper
                 // At the water line, or slowed to a stop half a second after the cast.
                 bool landed = ff.transform.position.y <= liquid + 0.15f
                     || (!rb.isKinematic
-                        && (rb.linearVelocity.magnitude < 0.5f && Time.time - fi.CastAt > 0.5f));
+                        && rb.linearVelocity.magnitude < 0.5f && Time.time - fi.CastAt > 0.5f);
                 // Only the float's network owner logs the landing. Landed is set so it is logged
                 // once.
                 if (rb != null && owner != null && zn != null && zn.IsOwner() && landed)
@@ -293,15 +289,15 @@ namespace Tidekeeper
                     landing = pos;
                     return true;
                 }
-                Vector3 step2moved = pos - prev;
-                float d = step2moved.magnitude;
+                Vector3 moved = pos - prev;
+                float d = moved.magnitude;
                 if (d > 0.0001f)
                 {
                     // The first step sweeps from prev exactly as given. Later steps start half a
                     // step back, so consecutive sweeps overlap and a thin collider between two
                     // steps is still found.
-                    Vector3 from = first ? prev : prev - step2moved * 0.5f;
-                    Vector3 dir = step2moved / d;
+                    Vector3 from = first ? prev : prev - moved * 0.5f;
+                    Vector3 dir = moved / d;
                     // With no ray radius a plain ray is cast, stretched to 1.5 times the step's
                     // length. A sphere cast covers only the step itself.
                     int n = f.Radius == 0f
@@ -315,13 +311,14 @@ namespace Tidekeeper
                         if (c == null || c.isTrigger) continue;
                         // The thrower's own colliders would stop the flight at the hand.
                         if (owner != null && c.transform.IsChildOf(owner.transform)) continue;
-                        float alongd = Hits[i].distance;
+                        float hitDist = Hits[i].distance;
                         // The buffered hits are not in order of distance, so the nearest one is
                         // kept explicitly.
-                        if (alongd >= best) continue;
-                        best = alongd;
-                        // A ray that starts inside the hit (distance 0) has no point; where they begin.
-                        landing = alongd == 0f ? from : Hits[i].point;
+                        if (hitDist >= best) continue;
+                        best = hitDist;
+                        // A hit at distance 0 (the sweep starts inside it) has no point, so the landing is
+                        // where the sweep begins.
+                        landing = hitDist == 0f ? from : Hits[i].point;
                         any = true;
                     }
                     if (any)
@@ -424,7 +421,7 @@ namespace Tidekeeper
             Fish fish = FNibbler.GetValue(__instance) as Fish;
             // The allowed age starts at 1 s, loses the fish's wariness and gains the hook part's
             // extra.
-            float allow = 1f - Parts.FishWary(Rod.FishTier(fish))
+            float allow = HookWindow - Parts.FishWary(Rod.FishTier(fish))
                 + Parts.HookExtra(Parts.TierOn(owner != null ? owner.GetCurrentWeapon() : null, Parts.Slot.Hook));
             // Below 0.5 s the game already allows the hook, so only the span from 0.5 s to allow
             // is added. When allow is 0.5 or less, nothing changes.
@@ -441,33 +438,33 @@ namespace Tidekeeper
 
         /// <summary>The throw's real velocity, against the one Launch computes for it.</summary>
         [HarmonyPostfix]
-        [HarmonyPatch(typeof(global::Projectile), nameof(global::Projectile.Setup))]
-        private static void Thrown(global::Projectile __instance, Character owner, Vector3 velocity,
+        [HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
+        private static void Thrown(Projectile __instance, Character owner, Vector3 velocity,
             ItemDrop.ItemData item)
         {
             Player p = owner as Player;
             if (p == null || p != Player.m_localPlayer || !Tidekeeper.Baits.Rod(item)) return;
             _thrownAt = __instance.transform.position;
             _thrownTime = Time.time;
-            Vector3 riPos, riV;
-            Flight riF;
-            bool ri = Launch(p, item.m_shared.m_attack, LastPct, out riPos, out riV, out riF);
-            Vector3 riPrev = p.GetCenterPoint();
+            Vector3 ourPos, ourV;
+            Flight ourFlight;
+            bool launched = Launch(p, item.m_shared.m_attack, LastPct, out ourPos, out ourV, out ourFlight);
+            Vector3 from = p.GetCenterPoint();
             // The real throw is flown from its real position and velocity, with the flight
             // parameters Launch found, so only the aim and speed differ from the marker.
-            riPrev.y = _thrownAt.y;
+            from.y = _thrownAt.y;
             // When Launch finds no projectile, the real throw is not flown and _ourLanding keeps
             // its last value.
-            bool riHit = ri && Fly(p, riPrev, _thrownAt, velocity, riF, out _ourLanding);
+            bool realHit = launched && Fly(p, from, _thrownAt, velocity, ourFlight, out _ourLanding);
             Plugin.Detail("[cast] thrown: real " + velocity.magnitude.ToString("0.0") + " m/s at"
                 + " " + Pitch(velocity).ToString("0") + " deg from " + _thrownAt.ToString("F2")
-                + "; ours " + riV.magnitude.ToString("0.0") + " m/s at " + Pitch(riV).ToString("0")
-                + " deg from " + riPos.ToString("F2")
-                + " (" + (riPos - _thrownAt).magnitude.ToString("0.00") + " m off, aim off " + Vector3.Angle(riV, velocity).ToString("0.0") + " deg)"
+                + "; ours " + ourV.magnitude.ToString("0.0") + " m/s at " + Pitch(ourV).ToString("0")
+                + " deg from " + ourPos.ToString("F2")
+                + " (" + (ourPos - _thrownAt).magnitude.ToString("0.00") + " m off, aim off " + Vector3.Angle(ourV, velocity).ToString("0.0") + " deg)"
                 + "; marker said " + (LastHit
                     ? Flat(p.transform.position, LastLanding).ToString("0.0") + " m"
                     : "none")
-                + "; flight from the real throw lands " + (riHit
+                + "; flight from the real throw lands " + (realHit
                     ? Flat(p.transform.position, _ourLanding).ToString("0.0") + " m"
                     : "none"));
         }

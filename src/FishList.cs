@@ -14,10 +14,9 @@ namespace Tidekeeper
         internal const float BiteChanceCommon = 0.25f;   // the basic fishing bait
         internal const float BiteChanceSpecial = 0.15f;  // anything else
         /// <summary>
-        /// Each flag makes its postfix do its work only on the first ZNetScene.Awake of the
-        /// process.
+        /// Each flag makes its dump or change happen only once per process.
         /// </summary>
-        private static bool _done;
+        private static bool _dumpDone;
         private static bool _biteDone;
         private static bool _waterDone;
 
@@ -54,8 +53,8 @@ namespace Tidekeeper
         [HarmonyPostfix]
         private static void Dump(ZNetScene __instance)
         {
-            if (_done || !Plugin.DetailedLog.Value) { return; }
-            _done = true;
+            if (_dumpDone || !Plugin.DetailedLog.Value) { return; }
+            _dumpDone = true;
             int count = 0;
             foreach (var go in __instance.m_prefabs)
             {
