@@ -141,7 +141,8 @@ namespace Tidekeeper
         /// </summary>
         private static readonly Dictionary<int, float> WispBase = new Dictionary<int, float>();
 
-        // makes each dish that is not made yet from a copy of its base food; skipped if neither the base nor cooked fish is found
+        // makes each dish that is not made yet from a copy of its base food; skipped if neither the base
+        // nor cooked fish is found
         private static void BuildAll(Func<string, GameObject> find)
         {
             foreach (Dish d in All)
